@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace RalraDor
+{
+    public class RalraDorTree : TreeView
+    {
+        public RalraDorTree() : base()
+        {
+        }
+    }
+}

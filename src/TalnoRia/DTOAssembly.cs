@@ -1,0 +1,10 @@
+using System.Reflection;
+
+namespace RalraDor
+{
+    public class DTOAssembly
+    {
+        public string location { get; set; }
+        public Assembly assembly { get; set; }
+    }
+}
