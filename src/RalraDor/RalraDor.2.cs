@@ -1,5 +1,4 @@
 using Community.VisualStudio.Toolkit;
-using DTOClass;
 using EnvDTE;
 using Microsoft.VisualStudio.PlatformUI;
 using Microsoft.VisualStudio.Shell;

@@ -25,7 +25,6 @@ namespace RalraDor
     using Microsoft.VisualStudio;
     using EnvDTE;
     using Microsoft.VisualStudio.Text;
-    using Microsoft.VisualStudio.Text.Data;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
     using System.Dynamic;
@@ -293,7 +292,7 @@ namespace RalraDor
                     return (VSLangProj.VSProject)project.Object;
                 }
 
-                if (project.Kind == EnvDTE.Constants.vsProjectKindSolutionFolder)
+                if (project.Kind == EnvDTE80.ProjectKinds.vsProjectKindSolutionFolder)
                 {
                     var p = GetProject(project.ProjectItems.OfType<EnvDTE.ProjectItem>().Where(item => item.SubProject != null).Select(item => item.SubProject), fullname, name);
 

@@ -117,12 +117,6 @@ namespace RalraDor
       }
     }
     private class childcode { public int order { get; set; } public JObject code { get; set; } }
-    public class SelectedClass
-    {
-      public string name { get; set; }
-      public Guid id { get; set; }
-      public int cnt { get; set; }
-    }
   }
   public class RalraDorCSCode : Grid, INotifyPropertyChanged
   {

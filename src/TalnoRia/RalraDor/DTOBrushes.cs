@@ -420,7 +420,7 @@ namespace RalraDor
         /// <param name="name">The name of brush parameter, otherwise will be 'brush'</param>
         /// <param name="ID">ID attribute</param>
         /// <returns></returns>
-        public static JObject ToJSON(DTOBrush brush, string name, string ID)
+        public static JObject ToJSON(DTOBrush brush, string name, string ID = null)
         {
             if (name == null || name.Trim() == "") name = "brush";
             JObject el = new JObject();

@@ -1,6 +1,3 @@
-using DTOWPFTreePanel;
-using TalnoRia.NorveLia.Models.REST;
-using TalnoRia.Models;
 using Microsoft.Win32;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;

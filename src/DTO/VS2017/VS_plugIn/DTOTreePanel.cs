@@ -1073,7 +1073,7 @@ namespace RalraDor
 					return;
 				if (!(SelectedItem.Control.Effect is System.Windows.Media.Effects.DropShadowEffect))
 					return;
-				var brsh = TalnoRia.DTOBrushes.SelectColor(((System.Windows.Media.Effects.DropShadowEffect)SelectedItem.Control.Effect).Color);
+				var brsh = DTOBrushes.SelectColor(((System.Windows.Media.Effects.DropShadowEffect)SelectedItem.Control.Effect).Color);
 				if (brsh != null)
 				{
 					((System.Windows.Media.Effects.DropShadowEffect)SelectedItem.Control.Effect).Color = ((System.Windows.Media.SolidColorBrush)brsh).Color;

@@ -438,9 +438,9 @@ namespace RalraDor
         public static RalraDorControl copied { get; set; }
         public static bool iscut { get; set; }
 
-        public RalraDorControl Paste(RalraDorControl parent, JObject JO, int ord)
+        public RalraDorControl Paste(RalraDorControl parent, JObject JO, int ord = -1)
         {
-            RalraDorControl ctr = RalraDorControl.FromJSON(JO, parent,ord:ord);
+            RalraDorControl ctr = RalraDorControl.FromJSON(JO, parent,pord:ord);
             if (ctr == null)
                 return ctr;
             ctr.CID = Guid.NewGuid();
