@@ -560,16 +560,16 @@ namespace RalraDor
                 if (((System.Windows.Media.ImageBrush)brush.brush).ImageSource is BitmapImage &&
                     ((BitmapImage)((System.Windows.Media.ImageBrush)brush.brush).ImageSource).UriSource != null)
                 {
-                    ret = ret + "ImageSource = new BitmapImage(new Uri(\"" + (string.IsNullOrWhiteSpace(ImagePathInAssembly) ?
+                    ret = ret + "ImageSource = new System.Windows.Media.Imaging.BitmapImage(new Uri(\"" + (string.IsNullOrWhiteSpace(ImagePathInAssembly) ?
                        ((BitmapImage)((System.Windows.Media.ImageBrush)brush.brush).ImageSource).UriSource.AbsoluteUri : ImagePathInAssembly) + "\",UriKind.Absolute))";
                 }
                 else
                 {
-                    ret += "ImageSource = new BitmapImage()";
+                    ret += "ImageSource = new System.Windows.Media.Imaging.BitmapImage()";
                 }
-                ret = ret + ", Stretch = " + ((System.Windows.Media.ImageBrush)brush.brush).Stretch.ToString();
-                ret = ret + ", AlignmentX = " + ((System.Windows.Media.ImageBrush)brush.brush).AlignmentX.ToString();
-                ret = ret + ", AlignmentY = " + ((System.Windows.Media.ImageBrush)brush.brush).AlignmentY.ToString();
+                ret = ret + ", Stretch = Stretch." + ((System.Windows.Media.ImageBrush)brush.brush).Stretch.ToString();
+                ret = ret + ", AlignmentX = AlignmentX." + ((System.Windows.Media.ImageBrush)brush.brush).AlignmentX.ToString();
+                ret = ret + ", AlignmentY = AlignmentY." + ((System.Windows.Media.ImageBrush)brush.brush).AlignmentY.ToString();
                 ret = ret + ", Opacity = " + ((System.Windows.Media.ImageBrush)brush.brush).Opacity.ToString();
                 ret += "};";
                 return ret;

@@ -756,7 +756,7 @@ using " + ni + ";";
             if (cspri != null && cspri.ProjectItems != null)
             {
                 bool add = true;
-                foreach (var pri in cspri.Collection)
+                foreach (var pri in cspri.ProjectItems)
                 {
                     foreach (EnvDTE.Property p in ((EnvDTE.ProjectItem)pri).Properties)
                     {

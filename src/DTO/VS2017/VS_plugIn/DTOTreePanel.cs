@@ -260,11 +260,11 @@ namespace RalraDor
 			SPBackGround.Children.Add(bg);
 			bg.Click += (s, a) =>
 			{
-				var brsh = DTOBrushes.EditBrush(new DTOBrush(BackGround, BackGround is ImageBrush && ((ImageBrush)BackGround).ImageSource is BitmapImage ? ((BitmapImage)((ImageBrush)BackGround).ImageSource).UriSource.AbsoluteUri : "", SelectedItem != null && SelectedItem.PropertiesMetaData.ContainsKey("BackGround_ImagePathInAssembly") ? SelectedItem.PropertiesMetaData["BackGround_ImagePathInAssembly"].ToString() : ""), SPBackGroundRect);
+				var brsh = DTOBrushes.EditBrush(new DTOBrush(BackGround, BackGround is ImageBrush && ((ImageBrush)BackGround).ImageSource is BitmapImage ? ((BitmapImage)((ImageBrush)BackGround).ImageSource).UriSource.AbsoluteUri : "", SelectedItem != null && SelectedItem.PropertiesMetaData.ContainsKey("Background_ImagePathInAssembly") ? SelectedItem.PropertiesMetaData["Background_ImagePathInAssembly"].ToString() : ""), SPBackGroundRect);
 				if (brsh != null)
 				{
 					BackGround = brsh.brush;
-					SelectedItem.PropertiesMetaData["BackGround_ImagePathInAssembly"] = DTOBrushes.EditBrushImagePathInAssembly;
+					SelectedItem.PropertiesMetaData["Background_ImagePathInAssembly"] = DTOBrushes.EditBrushImagePathInAssembly;
 					NotifyPropertyChanged("BackGround");
 					var dt = RalraDor.GetParentOfType<RalraDor>(this);
 					if (dt != null) dt.HasChanges = true;
@@ -294,11 +294,11 @@ namespace RalraDor
 			SPBorder.Children.Add(border);
 			border.Click += (s, a) =>
 			{
-				var brsh = DTOBrushes.EditBrush(new DTOBrush(BorderBrush, BorderBrush is ImageBrush && ((ImageBrush)BorderBrush).ImageSource is BitmapImage ? ((BitmapImage)((ImageBrush)BorderBrush).ImageSource).UriSource.AbsoluteUri : "", SelectedItem != null && SelectedItem.PropertiesMetaData.ContainsKey("Border_ImagePathInAssembly") ? SelectedItem.PropertiesMetaData["Border_ImagePathInAssembly"].ToString() : ""), SPBorderRect);
+				var brsh = DTOBrushes.EditBrush(new DTOBrush(BorderBrush, BorderBrush is ImageBrush && ((ImageBrush)BorderBrush).ImageSource is BitmapImage ? ((BitmapImage)((ImageBrush)BorderBrush).ImageSource).UriSource.AbsoluteUri : "", SelectedItem != null && SelectedItem.PropertiesMetaData.ContainsKey("BorderBrush_ImagePathInAssembly") ? SelectedItem.PropertiesMetaData["BorderBrush_ImagePathInAssembly"].ToString() : ""), SPBorderRect);
 				if (brsh != null)
 				{
 					BorderBrush = brsh.brush;
-					SelectedItem.PropertiesMetaData["Border_ImagePathInAssembly"] = DTOBrushes.EditBrushImagePathInAssembly;
+					SelectedItem.PropertiesMetaData["BorderBrush_ImagePathInAssembly"] = DTOBrushes.EditBrushImagePathInAssembly;
 					NotifyPropertyChanged("BorderBrush");
 					var dt = RalraDor.GetParentOfType<RalraDor>(this);
 					if (dt != null) dt.HasChanges = true;
@@ -503,11 +503,11 @@ namespace RalraDor
 			SPForeground.Children.Add(bfgr);
 			bfgr.Click += (s, a) =>
 			{
-				var brsh = DTOBrushes.EditBrush(new DTOBrush(ForeGround, ForeGround is ImageBrush && ((ImageBrush)ForeGround).ImageSource is BitmapImage ? ((BitmapImage)((ImageBrush)ForeGround).ImageSource).UriSource.AbsoluteUri : "", SelectedItem != null && SelectedItem.PropertiesMetaData.ContainsKey("ForeGround_ImagePathInAssembly") ? SelectedItem.PropertiesMetaData["ForeGround_ImagePathInAssembly"].ToString() : ""), SPForeGroundRect);
+				var brsh = DTOBrushes.EditBrush(new DTOBrush(ForeGround, ForeGround is ImageBrush && ((ImageBrush)ForeGround).ImageSource is BitmapImage ? ((BitmapImage)((ImageBrush)ForeGround).ImageSource).UriSource.AbsoluteUri : "", SelectedItem != null && SelectedItem.PropertiesMetaData.ContainsKey("Foreground_ImagePathInAssembly") ? SelectedItem.PropertiesMetaData["Foreground_ImagePathInAssembly"].ToString() : ""), SPForeGroundRect);
 				if (brsh != null)
 				{
 					ForeGround = brsh.brush;
-					SelectedItem.PropertiesMetaData["ForeGround_ImagePathInAssembly"] = DTOBrushes.EditBrushImagePathInAssembly;
+					SelectedItem.PropertiesMetaData["Foreground_ImagePathInAssembly"] = DTOBrushes.EditBrushImagePathInAssembly;
 					NotifyPropertyChanged("ForeGround");
 					var dt = RalraDor.GetParentOfType<RalraDor>(this);
 					if (dt != null) dt.HasChanges = true;
