@@ -1523,7 +1523,7 @@ namespace RalraDor {
                                 props.Add(p, (FontStyle)pii.GetValue(Control) == FontStyles.Italic);
                                 break;
                             case "FontUnderline":
-                                PropertyInfo piu = tpp.GetProperty("TextDecoration");
+                                PropertyInfo piu = tpp.GetProperty("TextDecorations");
                                 if (piu == null) continue;
                                 props.Add(p, (TextDecorationCollection)piu.GetValue(Control) == TextDecorations.Underline);
                                 break;
@@ -1541,6 +1541,8 @@ namespace RalraDor {
                                 jvtl.Add("previous_idpath", vtl.previous_idpath);
                                 jvtl.Add("parent_name", vtl.parent_name);
                                 jvtl.Add("previous_name", vtl.previous_name);
+                                jvtl.Add("parent", vtl.parent);
+                                jvtl.Add("previous", vtl.previous);
                                 props.Add("VisualTreeLocation", jvtl);
                                 break;
                             case "Content":
@@ -1894,7 +1896,7 @@ namespace RalraDor {
                             if (!string.IsNullOrWhiteSpace(ClassLibraryRelative)) {
                                 if (dv == null)
                                     dv = RalraDor.GetParentOfType<RalraDor>(crt);
-                                string relpath = System.IO.Path.Combine(dv.ClassLib, ClassLibraryRelative);
+                                string relpath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(dv.ClassLib), Uri.UnescapeDataString(ClassLibraryRelative));
                                 if (System.IO.File.Exists(relpath)) ClassLibrary = relpath;
                             }
                             if (!string.IsNullOrWhiteSpace(ClassLibrary) && !System.IO.File.Exists(ClassLibrary))
@@ -1904,7 +1906,7 @@ namespace RalraDor {
                                     if (pi != null)
                                         if (pi.ContainingProject != null)
                                             if (!string.IsNullOrWhiteSpace(pi.ContainingProject.FullName)) {
-                                                string relpath = System.IO.Path.Combine(pi.ContainingProject.FullName, ClassLibraryProjectRelative);
+                                                string relpath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(pi.ContainingProject.FullName), Uri.UnescapeDataString(ClassLibraryProjectRelative));
                                                 if (System.IO.File.Exists(relpath)) ClassLibrary = relpath;
                                             }
                                 }
@@ -2279,7 +2281,7 @@ namespace RalraDor {
                 case "FontUnderline":
                     if (jt.Value == null) break;
                     if (!(jt.Value is JValue)) break;
-                    PropertyInfo pfu = Control.GetType().GetProperty("TextDecoration");
+                    PropertyInfo pfu = Control.GetType().GetProperty("TextDecorations");
                     if (pfu == null) break;
                     pfu.SetValue(Control, (((JValue)jt.Value).Value<bool>() ? TextDecorations.Underline : null));
                     break;
@@ -2381,7 +2383,7 @@ namespace RalraDor {
                                 }
                             }
                             else if (jt.Value is JValue)
-                                pi.SetValue(Control, Convert.ChangeType(((JValue)jt.Value).Value, pi.PropertyType));
+                                pi.SetValue(Control, Convert.ChangeType(((JValue)jt.Value).Value, Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType));
                             if (DTOTreePanel.PropertyNotDefault(Control, jt.Name)) {
                                 DTOTreePanel dtp = (DTOTreePanel)RalraDor.GetParentOfType(this, typeof(DTOTreePanel));
                                 if (dtp != null) {

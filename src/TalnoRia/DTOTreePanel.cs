@@ -150,7 +150,7 @@ namespace RalraDor
                         }
                         break;
                     case "FontUnderline":
-                        PropertyInfo fiu = ct.GetProperty("TextDecoration");
+                        PropertyInfo fiu = ct.GetProperty("TextDecorations");
                         if (fiu != null)
                         {
                             if (rp != null && v != null && v is bool)

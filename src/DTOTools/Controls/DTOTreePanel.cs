@@ -353,7 +353,7 @@ namespace RalraDor
             SPFontSize.Visibility = selectedType.GetProperty("FontSize") == null ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
             SPFontBold.Visibility = selectedType.GetProperty("FontWeight") == null ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
             SPFontItalic.Visibility = selectedType.GetProperty("FontStyle") == null ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
-            SPFontUnderline.Visibility = selectedType.GetProperty("TextDecoration") == null ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+            SPFontUnderline.Visibility = selectedType.GetProperty("TextDecorations") == null ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
 
             SPHeight.Visibility = selectedType.GetProperty("Height") == null ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
             SPWidth.Visibility = selectedType.GetProperty("Width") == null ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;

@@ -499,8 +499,8 @@ namespace RalraDor
                 {
                     el.Add("stretch", 0);
                 }
-                el.Add("alignmentx", new JValue(((System.Windows.Media.ImageBrush)brush.brush).AlignmentX));
-                el.Add("alignmenty", new JValue(((System.Windows.Media.ImageBrush)brush.brush).AlignmentY));
+                el.Add("alignmentx", new JValue(((System.Windows.Media.ImageBrush)brush.brush).AlignmentX.ToString()));
+                el.Add("alignmenty", new JValue(((System.Windows.Media.ImageBrush)brush.brush).AlignmentY.ToString()));
                 el.Add("opacity", ((System.Windows.Media.ImageBrush)brush.brush).Opacity);
             }
             else

@@ -475,7 +475,7 @@ namespace RalraDor
 			SPFontUnderline.Children.Add(ckFontUnderline = new dtovCheckBox { Content = "Font Underline" });
 			Properties.Children.Add(SPFontUnderline);
 			ckFontUnderline.SetBinding(ToggleButton.IsCheckedProperty,
-				new Binding("SelectedItem.Control.TextDecoration")
+				new Binding("SelectedItem.Control.TextDecorations")
 				{
 					Source = this,
 					Converter = new TextDecorationToUnderlineConverter()
@@ -877,7 +877,7 @@ namespace RalraDor
 			#endregion Margin
 
 			#region MaxHeight
-			SPMaxHeight = new SPProperty("MzxHeight");
+			SPMaxHeight = new SPProperty("MaxHeight");
 			SPMaxHeight.Children.Add(new Label { Width = 177, Content = "MaxHeight" });
 			dtovTextBox txMaxHeight;
 			SPMaxHeight.Children.Add(txMaxHeight = new dtovTextBox { Width = 33 });
