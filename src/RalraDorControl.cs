@@ -899,6 +899,7 @@ namespace RalraDor {
                 int ord = jsrc.Items.IndexOf(this);
                 if (RalraDor.iscut) {
                     RemFromParent(src);
+                    ord = jsrc.Items.IndexOf(this);
                     if (jsrc.Control is Panel) ((Panel)jsrc.Control).Children.Insert(ord, ((FrameworkElement)src.Control));
                     else if (jsrc.Control is ItemsControl) ((ItemsControl)jsrc.Control).Items.Insert(ord, ((FrameworkElement)src.Control));
                     jsrc.Items.Insert(ord, ((FrameworkElement)src));
@@ -941,6 +942,7 @@ namespace RalraDor {
                 int ord = jsrc.Items.IndexOf(this);
                 if (RalraDor.iscut) {
                     RemFromParent(src);
+                    ord = jsrc.Items.IndexOf(this);
                     if (jsrc.Control is Panel) ((Panel)jsrc.Control).Children.Insert(ord + 1, ((FrameworkElement)src.Control));
                     else if (jsrc.Control is ItemsControl) ((ItemsControl)jsrc.Control).Items.Insert(ord + 1, ((FrameworkElement)src.Control));
                     jsrc.Items.Insert(ord + 1, ((FrameworkElement)src));
@@ -1021,14 +1023,14 @@ namespace RalraDor {
             };
             btPas.Click += (ss, aa) => {
                 RalraDorControl jsrc = RalraDor.GetParentOfType<RalraDorControl>(this);
+                if (RalraDor.iscut) RemFromParent(src);
                 int ord = jsrc.Items.IndexOf(this);
                 if (jsrc != null) {
                     RemFromParent(this);
 
                     if (RalraDor.iscut) {
-                        RemFromParent(src);
-                        if (jsrc.Control is Panel) ((Panel)jsrc.Control).Children.Add(((FrameworkElement)src.Control));
-                        else if (jsrc.Control is ItemsControl) ((ItemsControl)jsrc.Control).Items.Add(((FrameworkElement)src.Control));
+                        if (jsrc.Control is Panel) ((Panel)jsrc.Control).Children.Insert(ord, ((FrameworkElement)src.Control));
+                        else if (jsrc.Control is ItemsControl) ((ItemsControl)jsrc.Control).Items.Insert(ord, ((FrameworkElement)src.Control));
                         else if (jsrc.Control is Decorator) ((Decorator)jsrc.Control).Child = (FrameworkElement)src.Control;
                         else if (jsrc.Control is ContentControl) ((ContentControl)jsrc.Control).Content = (FrameworkElement)src.Control;
                         jsrc.Items.Insert(ord, ((FrameworkElement)src));
@@ -1082,10 +1084,10 @@ namespace RalraDor {
             };
             btSwap.Click += (ss, aa) => {
                 RalraDorControl jrc = RalraDor.GetParentOfType<RalraDorControl>(this);
-                int bord = jrc.Items.IndexOf(this);
                 RalraDorControl srcp = RalraDor.GetParentOfType<RalraDorControl>(src);
                 int sord = srcp.Items.IndexOf(src);
                 RemFromParent(src);
+                int bord = jrc.Items.IndexOf(this);
                 RemFromParent(this);
                 if (jrc.Control is Panel) ((Panel)jrc.Control).Children.Insert(bord, ((FrameworkElement)src.Control));
                 else if (jrc.Control is ItemsControl) ((ItemsControl)jrc.Control).Items.Insert(bord, ((FrameworkElement)src.Control));
@@ -1202,13 +1204,14 @@ namespace RalraDor {
                             if (prnt == this.Parent && ((prnt as ItemsControl).Items.IndexOf(this) == pord)) pord = -1;
                     }
                 }
+                object previous = pord >= 0 ? prnt.Items[pord] : null;
                 if (this.Parent_IDPath != prnt.FullIDPath || pord >= 0) {
                     RemFromParent(this);
-                    RalraDorControl.AddChild(prnt, this, pord + 1);
+                    RalraDorControl.AddChild(prnt, this, prnt.Items.IndexOf(previous) + 1);
                 }
                 if (this.Parent_ID != prnt.CID || pord >= 0) {
                     RemFromParent(this);
-                    RalraDorControl.AddChild(prnt, this, pord + 1);
+                    RalraDorControl.AddChild(prnt, this, prnt.Items.IndexOf(previous) + 1);
                 }
             }
 
@@ -2248,10 +2251,7 @@ namespace RalraDor {
                     if (!(jt.Value is JValue)) break;
                     if (Control == null) break;
                     if (!(Control is Image)) break;
-                    if (((Image)Control).Source is BitmapImage)
-                        ((BitmapImage)((Image)Control).Source).UriSource = new Uri(((JValue)jt.Value).Value<string>(), UriKind.Absolute);
-                    else
-                        ((Image)Control).Source = new BitmapImage(new Uri(((JValue)jt.Value).Value<string>(), UriKind.Absolute));
+                    ((Image)Control).Source = new BitmapImage(new Uri(((JValue)jt.Value).Value<string>(), UriKind.Absolute));
                     break;
 
                 case "FontName":

@@ -208,7 +208,7 @@ namespace RalraDor
             Children.Add(spl);
             Grid.SetRow(spl, 1);
 
-            txCode.SetBinding(TextBox.TextProperty, new System.Windows.Data.Binding(nameof(RalraDorControl.InitCode)) { Source = SelectedItem, UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.LostFocus });
+            txCode.SetBinding(TextBox.TextProperty, new System.Windows.Data.Binding("SelectedItem." + nameof(RalraDorControl.InitCode)) { Source = this, UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.LostFocus });
 
             CMAddProp.Click += (s, a) =>
             {

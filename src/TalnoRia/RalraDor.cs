@@ -308,7 +308,7 @@ namespace RalraDor
             {
                 SelectControlTypeDialog = new SelectControlTypeGrid();
             }
-            else SelectControlTypeGrid.DoSelectClass = false;
+            else SelectControlTypeGrid.DoSelectClass = SelectControlTypeGrid.DoOpenClass = false;
 
             var owner = GetActiveWindow();
             Window wnd = new Window()

@@ -87,6 +87,7 @@ namespace TalnoRia
                                     RalraDor.RalraDor.GenerateCS(((RalraDor.RalraDor)Content).ClassLib);
                                 }
                             }
+                            else return VSConstants.E_ABORT;
                         }
                         catch (Exception error)
                         {

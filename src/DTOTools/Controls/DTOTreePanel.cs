@@ -269,6 +269,7 @@ namespace RalraDor
             NotifyPropertyChanged("StrokeTop");
             NotifyPropertyChanged("StrokeRight");
             NotifyPropertyChanged("StrokeBottom");
+            NotifyPropertyChanged("StrokeThickness");
 
             NotifyPropertyChanged("CtrText");
             NotifyPropertyChanged("CtrContent");
@@ -331,6 +332,8 @@ namespace RalraDor
             {
                 SPGridRowsSet.Visibility = System.Windows.Visibility.Collapsed;
                 SPGridColumnsSet.Visibility = System.Windows.Visibility.Collapsed;
+                SPGridRowsAddSet.Visibility = System.Windows.Visibility.Collapsed;
+                SPGridColumnsAddSet.Visibility = System.Windows.Visibility.Collapsed;
             }
             SPImageSource.Visibility = SelectedItem.Control is Image ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
             SPImageStretch.Visibility = SelectedItem.Control is Image ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;

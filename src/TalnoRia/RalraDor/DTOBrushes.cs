@@ -25,16 +25,14 @@ namespace RalraDor
         }
         private static void _makebrush(GradientBrush brush, Color[] clr, int stops)
         {
-            double sa = 1.0 / (double)(stops - 1), o = 0;
             int c = 0;
-            while (o <= 1.0)
+            for (int i = 0; i < stops; i++)
             {
                 GradientStop gs = new GradientStop();
                 gs.Color = clr[c];
                 c++;
                 if (c >= clr.Length) c = 0;
-                gs.Offset = o;
-                o += sa;
+                gs.Offset = i == 0 ? 0 : (double)i / (stops - 1);
                 brush.GradientStops.Add(gs);
             }
         }

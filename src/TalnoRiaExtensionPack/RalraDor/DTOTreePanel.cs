@@ -473,10 +473,7 @@ namespace RalraDor
             {
                 if ( this.SelectedItem == null || this.SelectedItem.Control == null || !( this.SelectedItem.Control is System.Windows.Controls.Image ) )
                     return;
-                if ( ( ( System.Windows.Controls.Image )this.SelectedItem.Control).Source is System.Windows.Media.Imaging.BitmapImage )
-                    (( System.Windows.Media.Imaging.BitmapImage )(( System.Windows.Controls.Image )this.SelectedItem.Control).Source).UriSource = new Uri( value, UriKind.Absolute );
-                else
-                  (( System.Windows.Controls.Image )this.SelectedItem.Control).Source = new System.Windows.Media.Imaging.BitmapImage( new Uri( value , UriKind.Absolute) );
+                (( System.Windows.Controls.Image )this.SelectedItem.Control).Source = new System.Windows.Media.Imaging.BitmapImage( new Uri( value , UriKind.Absolute) );
             }
         }
 

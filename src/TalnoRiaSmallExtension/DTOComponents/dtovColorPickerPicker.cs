@@ -106,7 +106,7 @@ namespace RalraDor
             gr.ColumnDefinitions.Add(new ColumnDefinition());
             ColorsGrid.Margin = new Thickness(5);
 
-            for (int i = 0; i < 17; i++)
+            for (int i = 0; i < 18; i++)
             {
                 ColorsGrid.RowDefinitions.Add(new RowDefinition());
             }

@@ -782,6 +782,7 @@ namespace RalraDor
 								ImagePathInAssembly.Text = "pack://application:,,,/" + pj.Name + ";component/Images/" + Path.GetFileName(ImageSource);
 							}
 						}
+						ImagePathInAssembly.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
 					}
 				}
 			};
