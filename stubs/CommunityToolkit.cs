@@ -48,8 +48,6 @@ namespace Community.VisualStudio.Toolkit
 
     public enum FrameCloseOption
     {
-        NoSave = __FRAMECLOSE.FRAMECLOSE_NoSave,
-        SaveIfDirty = __FRAMECLOSE.FRAMECLOSE_SaveIfDirty,
         PromptSave = __FRAMECLOSE.FRAMECLOSE_PromptSave
     }
 
