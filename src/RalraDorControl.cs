@@ -2539,6 +2539,26 @@ namespace RalraDor {
                     break;
                 case "VisualTreeLocation":
                     return VisualTreeLocation;
+                case "FontName":
+                    PropertyInfo pif = this.Control.GetType().GetProperty("FontFamily");
+                    return pif == null ? null : ((FontFamily)pif.GetValue(this.Control)).Source;
+                case "FontBold":
+                    PropertyInfo pib = this.Control.GetType().GetProperty("FontWeight");
+                    return pib == null ? null : (object)((FontWeight)pib.GetValue(this.Control) == FontWeights.Bold);
+                case "FontItalic":
+                    PropertyInfo pii = this.Control.GetType().GetProperty("FontStyle");
+                    return pii == null ? null : (object)((FontStyle)pii.GetValue(this.Control) == FontStyles.Italic);
+                case "FontUnderline":
+                    PropertyInfo piu = this.Control.GetType().GetProperty("TextDecorations");
+                    return piu == null ? null : (object)((TextDecorationCollection)piu.GetValue(this.Control) == TextDecorations.Underline);
+                case "Invisible":
+                    return this.Control.Visibility == Visibility.Collapsed;
+                case "Enabled":
+                    return this.Control.IsEnabled;
+                case "Shadow":
+                    return (this.Control.Effect as DropShadowEffect)?.Clone();
+                case "ImageSource":
+                    return (this.Control as Image)?.Source;
                 default:
                     {
 

@@ -354,7 +354,7 @@ namespace RalraDor
                         }
                         else if (ob is SPProperty)
                         {
-                            if (((SPProperty)ob).PropName == si.Name) { MessageBox.Show("Property is already in list!"); return; }
+                            if (((SPProperty)ob).PropName == si.Name && ((SPProperty)ob).Visibility == Visibility.Visible) { MessageBox.Show("Property is already in list!"); return; }
                         }
                     }
                     SPPropAddProp sp = null;

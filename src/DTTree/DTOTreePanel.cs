@@ -358,6 +358,7 @@ namespace RalraDor
           }
 
           tGrid.ColumnDefinitions[i].Width = new GridLength(tv, tu);
+          tGrid.ColumnDefinitions[i].Tag = null;
 
           i++;
         }
@@ -404,6 +405,7 @@ namespace RalraDor
           }
 
           tGrid.ColumnDefinitions[i].Width = new GridLength(tv, tu);
+          tGrid.ColumnDefinitions[i].Tag = "added";
 
           i++;
         }
@@ -462,6 +464,7 @@ namespace RalraDor
           }
 
           tGrid.RowDefinitions[i].Height = new GridLength(tv, tu);
+          tGrid.RowDefinitions[i].Tag = null;
 
           i++;
         }
@@ -506,6 +509,7 @@ namespace RalraDor
           }
 
           tGrid.RowDefinitions[i].Height = new GridLength(tv, tu);
+          tGrid.RowDefinitions[i].Tag = "added";
 
           i++;
         }

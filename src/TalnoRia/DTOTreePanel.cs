@@ -177,6 +177,10 @@ namespace RalraDor
                         else if (treePanel.SelectedItem.Control.Effect is System.Windows.Media.Effects.DropShadowEffect)
                             treePanel.SelectedItem.Control.Effect = null;
                         break;
+                    case "ImageSource":
+                        if (treePanel.SelectedItem.Control is Image imgs)
+                            imgs.Source = v as ImageSource;
+                        break;
                     case "VisualTreeLocation":
                         if (rp != null && v != null && v is RalraDorControl.VISUALTREELOCATION)
                             treePanel.SelectedItem.VisualTreeLocation = (RalraDorControl.VISUALTREELOCATION)v;

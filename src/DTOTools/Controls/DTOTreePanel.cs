@@ -369,7 +369,7 @@ namespace RalraDor
             SPVCAlignment.Visibility = selectedType.GetProperty("VerticalContentAlignment") == null ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
 
             SPVisualTreeLocation.Visibility = ContainerIsTree ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
-            SPVisualTreeLocation.IsEnabled = (!SelectedItem.Added && SPVisualTreeLocation.ckSet.IsChecked == true);
+            SPVisualTreeLocation.IsEnabled = (!SelectedItem.Added && SelectedItem.PropertiesChanged.Contains("VisualTreeLocation"));
 
             SPPadding.Visibility = selectedType.GetProperty("Padding") == null ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
 

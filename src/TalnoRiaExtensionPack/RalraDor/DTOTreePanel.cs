@@ -798,7 +798,7 @@ namespace RalraDor
         {
             get
             {
-                if (this.SelectedItem == null || this.SelectedItem.Control == null || this.SelectedItem.Items.Count > 0)
+                if (this.SelectedItem == null || this.SelectedItem.Control == null)
                     return null;
 
                 System.Reflection.PropertyInfo prop = this.SelectedItem.Control.GetType().GetProperty("ToolTip");
@@ -809,7 +809,7 @@ namespace RalraDor
             }
             set
             {
-                if (this.SelectedItem == null || this.SelectedItem.Control == null || this.SelectedItem.Items.Count > 0)
+                if (this.SelectedItem == null || this.SelectedItem.Control == null)
                     return;
 
                 System.Reflection.PropertyInfo prop = this.SelectedItem.Control.GetType().GetProperty("ToolTip");

@@ -554,6 +554,8 @@ namespace RalraDor
 			{
 				SelectedItem.Control.Height = double.NaN;
 				txHeight.GetBindingExpression(TextBox.TextProperty)?.UpdateTarget();
+				var dt = RalraDor.GetParentOfType<RalraDor>(this);
+				if (dt != null) dt.HasChanges = true;
 			};
 			SPHeight.Children.Add(btSH);
 			Properties.Children.Add(SPHeight);
