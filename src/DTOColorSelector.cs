@@ -31,19 +31,23 @@ namespace RalraDor
 				
 				return;
 			}
+			int caret = SelectionStart;
 			switch (Mask[SelectionStart - 1])
 			{
 				case '9':
 					if (Char.IsDigit(Text[SelectionStart - 1]) || "+-.".IndexOf(Text[SelectionStart - 1]) >= 0) break;
 					Text = Text.Remove(SelectionStart - 1, 1);
+					SelectionStart = caret - 1;
 					return;
 				case '#':
 					if (Char.IsLetterOrDigit(Text[SelectionStart - 1]) || "+-._ ".IndexOf(Text[SelectionStart - 1]) >= 0) break;
 					Text = Text.Remove(SelectionStart - 1, 1);
+					SelectionStart = caret - 1;
 					return;
 				default:
-					if (Text[SelectionStart - 1] == Mask[SelectionStart - 1] || ".,.".IndexOf(Text[SelectionStart - 1].ToString() + Mask[SelectionStart - 1].ToString()) > 0) break;
+					if (Text[SelectionStart - 1] == Mask[SelectionStart - 1] || ".,.".IndexOf(Text[SelectionStart - 1].ToString() + Mask[SelectionStart - 1].ToString()) >= 0) break;
 					Text = Text.Remove(SelectionStart - 1, 1);
+					SelectionStart = caret - 1;
 					return;
 				case 'X':
 				break;
@@ -55,6 +59,7 @@ namespace RalraDor
 			if (this.Format.IndexOf('!') >= 0)
 			{
 				Text = Text.ToUpper();
+				SelectionStart = caret;
 			}
 		}
 

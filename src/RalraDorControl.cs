@@ -238,7 +238,7 @@ namespace RalraDor {
                         }
                         else {
                             asmdv = _loadAssembly(asmv.Name, asmv.FullName, "", true, dte, dv);
-                            if (!assms.Contains(asmdv.location))
+                            if (asmdv != null && !assms.Contains(asmdv.location))
                                 assms.Add(asmdv.location);
                         }
                     }
@@ -257,7 +257,7 @@ namespace RalraDor {
                             }
                             else {
                                 asmdv = _loadAssembly(asmv.Name, asmv.FullName, "", true, dte, dv);
-                                if (!assms.Contains(asmdv.location))
+                                if (asmdv != null && !assms.Contains(asmdv.location))
                                     assms.Add(asmdv.location);
                             }
                         }
@@ -383,7 +383,7 @@ namespace RalraDor {
                     if (lp != null && lp.Name == assembly_name) {
                         rez = dv._getProjectAssembly((VSLangProj.VSProject)lp.Object, dte);
                     }
-                    else {
+                    else if (lp != null) {
                         foreach (object ro in ((VSLangProj.VSProject)lp.Object).References) {
                             if (ro is VSLangProj.Reference) {
                                 VSLangProj.Reference rf = (VSLangProj.Reference)ro;
@@ -1023,8 +1023,8 @@ namespace RalraDor {
             };
             btPas.Click += (ss, aa) => {
                 RalraDorControl jsrc = RalraDor.GetParentOfType<RalraDorControl>(this);
-                if (RalraDor.iscut) RemFromParent(src);
-                int ord = jsrc.Items.IndexOf(this);
+                if (RalraDor.iscut && jsrc != null) RemFromParent(src);
+                int ord = jsrc == null ? -1 : jsrc.Items.IndexOf(this);
                 if (jsrc != null) {
                     RemFromParent(this);
 
@@ -1371,7 +1371,7 @@ namespace RalraDor {
                 foreach (var kk in this.PropertiesMetaData) {
                     JObject pp = new JObject();
                     pp.Add("type", kk.Value == null ? "null" : kk.Value.GetType().Name);
-                    pp.Add("value", kk.Value.ToString());
+                    pp.Add("value", kk.Value?.ToString());
                     pmd.Add(kk.Key, pp);
                 }
                 j.Add("PropertiesMetaData", pmd);
@@ -1716,7 +1716,7 @@ namespace RalraDor {
                 if (!string.IsNullOrWhiteSpace(memberOf) && !string.IsNullOrWhiteSpace(memberName)) {
                     var mmo = dv.TreePanel.FindItemByIdPath(memberOf);
                     if (mmo == null) {
-                        if (!load_late.Any(w => w.id == ID.Value && w.memberof == memberOf && w.membername == memberName && (RalraDorControl)parent == parent))
+                        if (!load_late.Any(w => w.id == ID.Value && w.memberof == memberOf && w.membername == memberName && w.parent == (RalraDorControl)parent))
                             load_late.Add(new LOAD_LATE { memberof = memberOf, membername = memberName, id = ID.Value, parent = (RalraDorControl)parent, J = J });
                         return null;
                     }
@@ -1792,7 +1792,7 @@ namespace RalraDor {
 
                     }
                     if (exs == null && parent is RalraDorControl) {
-                        if (!load_late.Any(w => w.id == ID.Value && w.idpath == IDPath && (RalraDorControl)parent == parent))
+                        if (!load_late.Any(w => w.id == ID.Value && w.idpath == IDPath && w.parent == (RalraDorControl)parent))
                             load_late.Add(new LOAD_LATE { idpath = IDPath, id = ID.Value, parent = (RalraDorControl)parent, J = J });
                         return null;
                     }

@@ -259,7 +259,7 @@ namespace RalraDor
             if (CenterY >= 1)
                 return;
 
-            CenterY = CenterY + 0.1;
+            CenterY = Math.Round(CenterY + 0.1, 1);
             if (GradientBrushColors.Items.Count == 0 || Stop_Count.Text.Trim() == "" || int.Parse(Stop_Count.Text) < 1)
             {
                 IPreView.Fill = new SolidColorBrush(Colors.White);
@@ -277,7 +277,7 @@ namespace RalraDor
             if (CenterX >= 1)
                 return;
 
-            CenterX = CenterX + 0.1;
+            CenterX = Math.Round(CenterX + 0.1, 1);
             if (GradientBrushColors.Items.Count == 0 || Stop_Count.Text.Trim() == "" || int.Parse(Stop_Count.Text) < 1)
             {
                 IPreView.Fill = new SolidColorBrush(Colors.White);
@@ -295,7 +295,7 @@ namespace RalraDor
             if (CenterX <= 0)
                 return;
 
-            CenterX = CenterX - 0.1;
+            CenterX = Math.Round(CenterX - 0.1, 1);
             if (GradientBrushColors.Items.Count == 0 || Stop_Count.Text.Trim() == "" || int.Parse(Stop_Count.Text) < 1)
             {
                 IPreView.Fill = new SolidColorBrush(Colors.White);
@@ -313,7 +313,7 @@ namespace RalraDor
             if (CenterY <= 0)
                 return;
 
-            CenterY = CenterY - 0.1;
+            CenterY = Math.Round(CenterY - 0.1, 1);
             if (GradientBrushColors.Items.Count == 0 || Stop_Count.Text.Trim() == "" || int.Parse(Stop_Count.Text) < 1)
             {
                 IPreView.Fill = new SolidColorBrush(Colors.White);
@@ -384,6 +384,7 @@ namespace RalraDor
             if (childDialog.ShowDialog() == true)//попробывать открыть файл
             {
                 ImageFile.Text = childDialog.FileName;
+                LastImagePath = System.IO.Path.GetDirectoryName(childDialog.FileName);
                 IPreView.Fill = DTOBrushes.GetBrush(3, null, 0, new Point(0, 0), ImageFile.Text.Trim(), IBStretch.SelectedIndex, IBAlign.SelectedIndex, IBOpacity.Value, true).brush;
             }
         }
@@ -610,7 +611,7 @@ namespace RalraDor
 
         public DTOBrush GetBrush()
         {
-            return new DTOBrush((Brush)IPreView.Fill, BType3.IsChecked == true ? ImageFile.Text.Trim() : null, "");
+            return new DTOBrush((Brush)IPreView.Fill, BType3.IsChecked == true ? ImageFile.Text.Trim() : null, AssemblyPath.Text);
         }
 
         public void SetBrush(DTOBrush brush)

@@ -240,6 +240,7 @@ namespace RalraDor
             }
 
             BrushDesigner.SetBrush(brush);
+            if (!string.IsNullOrWhiteSpace(ImagePathInAssembly)) BrushDesigner.AssemblyPath.Text = ImagePathInAssembly;
             EditBrushImagePathInAssembly = "";
             DTOBrush rdr = SelectBrush(BrushDesigner);
             EditBrushImagePathInAssembly = BrushDesigner.AssemblyPath.Text;
@@ -305,7 +306,7 @@ namespace RalraDor
             DTOBrush Ok = null;
             btOk.Click += (s, a) =>
             {
-                Ok = new DTOBrush(BrushDesigner.IPreView.Fill, BrushDesigner.ImageFile.Text, "");
+                Ok = new DTOBrush(BrushDesigner.IPreView.Fill, BrushDesigner.ImageFile.Text, BrushDesigner.AssemblyPath.Text);
                 SelectBrushWindow.Close();
             };
             btCancel.Click += (s, a) =>
@@ -332,7 +333,6 @@ namespace RalraDor
             if (name == null || name.Trim() == "") name = "brush";
             XElement el = new XElement(name);
             if (ID != null && ID.Trim() != "") el.SetAttributeValue("id", ID);
-            el.SetAttributeValue("id", ID);
             if (brush.brush is SolidColorBrush)
             {
                 el.SetAttributeValue("type", "0");
@@ -568,7 +568,7 @@ namespace RalraDor
                 ret = ret + ", Stretch = Stretch." + ((System.Windows.Media.ImageBrush)brush.brush).Stretch.ToString();
                 ret = ret + ", AlignmentX = AlignmentX." + ((System.Windows.Media.ImageBrush)brush.brush).AlignmentX.ToString();
                 ret = ret + ", AlignmentY = AlignmentY." + ((System.Windows.Media.ImageBrush)brush.brush).AlignmentY.ToString();
-                ret = ret + ", Opacity = " + ((System.Windows.Media.ImageBrush)brush.brush).Opacity.ToString();
+                ret = ret + ", Opacity = " + ((System.Windows.Media.ImageBrush)brush.brush).Opacity.ToString().Replace(',', '.');
                 ret += "};";
                 return ret;
             }
@@ -656,17 +656,18 @@ namespace RalraDor
                 {
                     if (XBrush.Attribute("sourcetype").Value == "uri")
                     {
-                        Uri uri = new Uri(System.Net.WebUtility.UrlDecode(XBrush.Attribute("source").Value), UriKind.Absolute);
+                        Uri uri = new Uri(Uri.UnescapeDataString(XBrush.Attribute("source").Value), UriKind.Absolute);
                         Br.ImageSource = new BitmapImage(uri);
                     }
                     else
                     {
                         fn = XBrush.Attribute("source").Value;
+                        string located = fn;
                         if (ImageFileLocate != null)
                         {
-                            fn = ImageFileLocate(fn);
+                            located = ImageFileLocate(fn);
                         }
-                        BitmapImage bim = new BitmapImage(new Uri(fn, UriKind.Absolute));
+                        BitmapImage bim = new BitmapImage(new Uri(located, UriKind.Absolute));
                         Br.ImageSource = bim;
                     }
                 }
@@ -760,17 +761,18 @@ namespace RalraDor
                     {
                         if (RalraDor.GetJString(JBrush, "sourcetype") == "uri")
                         {
-                            Uri uri = new Uri(WebUtility.UrlDecode(RalraDor.GetJString(JBrush, "source")), UriKind.Absolute);
+                            Uri uri = new Uri(Uri.UnescapeDataString(RalraDor.GetJString(JBrush, "source")), UriKind.Absolute);
                             brush.ImageSource = new BitmapImage(uri);
                         }
                         else
                         {
                             fn = RalraDor.GetJString(JBrush, "source");
+                            string located = fn;
                             if (ImageFileLocate != null)
                             {
-                                fn = ImageFileLocate(fn);
+                                located = ImageFileLocate(fn);
                             }
-                            BitmapImage bim = new BitmapImage(new Uri(fn, UriKind.Absolute));
+                            BitmapImage bim = new BitmapImage(new Uri(located, UriKind.Absolute));
                             brush.ImageSource = bim;
                         }
                     }

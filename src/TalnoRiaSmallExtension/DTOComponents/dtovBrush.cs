@@ -15,7 +15,7 @@ namespace RalraDor
             brush = br;
             if (String.IsNullOrWhiteSpace(fl) && br is ImageBrush && ((ImageBrush)br).ImageSource != null && ((ImageBrush)br).ImageSource is System.Windows.Media.Imaging.BitmapImage)
             {
-                if (((System.Windows.Media.Imaging.BitmapImage)((ImageBrush)br).ImageSource).UriSource != null)
+                if (((System.Windows.Media.Imaging.BitmapImage)((ImageBrush)br).ImageSource).UriSource?.IsAbsoluteUri == true)
                 {
                     fl = ((System.Windows.Media.Imaging.BitmapImage)((ImageBrush)br).ImageSource).UriSource.AbsoluteUri;
                 }

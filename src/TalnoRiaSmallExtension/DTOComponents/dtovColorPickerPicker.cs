@@ -63,7 +63,7 @@ namespace RalraDor
         public int A;
         public int R, G, B;
 
-        public Rectangle SelectedColor = new Rectangle();
+        public Rectangle SelectedColor = new Rectangle() { Fill = new SolidColorBrush(Color.FromArgb(255, 0, 0, 0)) };
 
         public dtovTextBox txRed = new dtovTextBox()
         {

@@ -260,7 +260,7 @@ namespace RalraDor
 			SPBackGround.Children.Add(bg);
 			bg.Click += (s, a) =>
 			{
-				var brsh = DTOBrushes.EditBrush(new DTOBrush(BackGround, BackGround is ImageBrush && ((ImageBrush)BackGround).ImageSource is BitmapImage ? ((BitmapImage)((ImageBrush)BackGround).ImageSource).UriSource.AbsoluteUri : "", SelectedItem != null && SelectedItem.PropertiesMetaData.ContainsKey("Background_ImagePathInAssembly") ? SelectedItem.PropertiesMetaData["Background_ImagePathInAssembly"].ToString() : ""), SPBackGroundRect);
+				var brsh = DTOBrushes.EditBrush(new DTOBrush(BackGround, BackGround is ImageBrush && ((ImageBrush)BackGround).ImageSource is BitmapImage && ((BitmapImage)((ImageBrush)BackGround).ImageSource).UriSource?.IsAbsoluteUri == true ? ((BitmapImage)((ImageBrush)BackGround).ImageSource).UriSource.AbsoluteUri : "", SelectedItem != null && SelectedItem.PropertiesMetaData.ContainsKey("Background_ImagePathInAssembly") ? SelectedItem.PropertiesMetaData["Background_ImagePathInAssembly"].ToString() : ""), SPBackGroundRect);
 				if (brsh != null)
 				{
 					BackGround = brsh.brush;
@@ -294,7 +294,7 @@ namespace RalraDor
 			SPBorder.Children.Add(border);
 			border.Click += (s, a) =>
 			{
-				var brsh = DTOBrushes.EditBrush(new DTOBrush(BorderBrush, BorderBrush is ImageBrush && ((ImageBrush)BorderBrush).ImageSource is BitmapImage ? ((BitmapImage)((ImageBrush)BorderBrush).ImageSource).UriSource.AbsoluteUri : "", SelectedItem != null && SelectedItem.PropertiesMetaData.ContainsKey("BorderBrush_ImagePathInAssembly") ? SelectedItem.PropertiesMetaData["BorderBrush_ImagePathInAssembly"].ToString() : ""), SPBorderRect);
+				var brsh = DTOBrushes.EditBrush(new DTOBrush(BorderBrush, BorderBrush is ImageBrush && ((ImageBrush)BorderBrush).ImageSource is BitmapImage && ((BitmapImage)((ImageBrush)BorderBrush).ImageSource).UriSource?.IsAbsoluteUri == true ? ((BitmapImage)((ImageBrush)BorderBrush).ImageSource).UriSource.AbsoluteUri : "", SelectedItem != null && SelectedItem.PropertiesMetaData.ContainsKey("BorderBrush_ImagePathInAssembly") ? SelectedItem.PropertiesMetaData["BorderBrush_ImagePathInAssembly"].ToString() : ""), SPBorderRect);
 				if (brsh != null)
 				{
 					BorderBrush = brsh.brush;
@@ -503,7 +503,7 @@ namespace RalraDor
 			SPForeground.Children.Add(bfgr);
 			bfgr.Click += (s, a) =>
 			{
-				var brsh = DTOBrushes.EditBrush(new DTOBrush(ForeGround, ForeGround is ImageBrush && ((ImageBrush)ForeGround).ImageSource is BitmapImage ? ((BitmapImage)((ImageBrush)ForeGround).ImageSource).UriSource.AbsoluteUri : "", SelectedItem != null && SelectedItem.PropertiesMetaData.ContainsKey("Foreground_ImagePathInAssembly") ? SelectedItem.PropertiesMetaData["Foreground_ImagePathInAssembly"].ToString() : ""), SPForeGroundRect);
+				var brsh = DTOBrushes.EditBrush(new DTOBrush(ForeGround, ForeGround is ImageBrush && ((ImageBrush)ForeGround).ImageSource is BitmapImage && ((BitmapImage)((ImageBrush)ForeGround).ImageSource).UriSource?.IsAbsoluteUri == true ? ((BitmapImage)((ImageBrush)ForeGround).ImageSource).UriSource.AbsoluteUri : "", SelectedItem != null && SelectedItem.PropertiesMetaData.ContainsKey("Foreground_ImagePathInAssembly") ? SelectedItem.PropertiesMetaData["Foreground_ImagePathInAssembly"].ToString() : ""), SPForeGroundRect);
 				if (brsh != null)
 				{
 					ForeGround = brsh.brush;
@@ -1119,7 +1119,7 @@ namespace RalraDor
 			SPStroke.Children.Add(bs);
 			bs.Click += (s, a) =>
 			{
-				var brsh = DTOBrushes.EditBrush(new DTOBrush(Stroke, Stroke is ImageBrush && ((ImageBrush)Stroke).ImageSource is BitmapImage ? ((BitmapImage)((ImageBrush)Stroke).ImageSource).UriSource.AbsoluteUri : "", SelectedItem != null && SelectedItem.PropertiesMetaData.ContainsKey("Stroke_ImagePathInAssembly") ? SelectedItem.PropertiesMetaData["Stroke_ImagePathInAssembly"].ToString() : ""), SPStrokeRect);
+				var brsh = DTOBrushes.EditBrush(new DTOBrush(Stroke, Stroke is ImageBrush && ((ImageBrush)Stroke).ImageSource is BitmapImage && ((BitmapImage)((ImageBrush)Stroke).ImageSource).UriSource?.IsAbsoluteUri == true ? ((BitmapImage)((ImageBrush)Stroke).ImageSource).UriSource.AbsoluteUri : "", SelectedItem != null && SelectedItem.PropertiesMetaData.ContainsKey("Stroke_ImagePathInAssembly") ? SelectedItem.PropertiesMetaData["Stroke_ImagePathInAssembly"].ToString() : ""), SPStrokeRect);
 				if (brsh != null)
 				{
 					Stroke = brsh.brush;
