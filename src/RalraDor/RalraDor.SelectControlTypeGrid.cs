@@ -36,7 +36,7 @@ namespace RalraDor
 				_AddTypeToTree(asm, "pack://application:,,,/" + asmnm + ";component/Resources/AdornerDecorator.png", "AdornerDecorator", typeof(AdornerDecorator));
 				_AddTypeToTree(asm, "pack://application:,,,/" + asmnm + ";component/Resources/Border.png", "Border", typeof(Border));
 				_AddTypeToTree(asm, "pack://application:,,,/" + asmnm + ";component/Resources/Button.png", "Button", typeof(Button));
-				_AddTypeToTree(asm, "pack://application:,,,/" + asmnm + ";component/Resources/CheckBox.png", "Calendar", typeof(Calendar));
+				_AddTypeToTree(asm, "pack://application:,,,/" + asmnm + ";component/Resources/Calendar.png", "Calendar", typeof(Calendar));
 				_AddTypeToTree(asm, "pack://application:,,,/" + asmnm + ";component/Resources/Canvas.png", "Canvas", typeof(Canvas));
 				_AddTypeToTree(asm, "pack://application:,,,/" + asmnm + ";component/Resources/CheckBox.png", "CheckBox", typeof(CheckBox));
 				_AddTypeToTree(asm, "pack://application:,,,/" + asmnm + ";component/Resources/ComboBox.png", "ComboBox", typeof(ComboBox));
@@ -165,9 +165,9 @@ namespace RalraDor
 
 				foreach (TypeItem tx in TV.Items)
 				{
-                    if (tx.type != null)
+                    if (tx.asm != null)
                     {
-						if (tx.type.Assembly.FullName == asm.assembly.FullName)
+						if (tx.asm.assembly.FullName == asm.assembly.FullName)
 						{
 							MessageBox.Show("Assembly already in list!");
 							return;

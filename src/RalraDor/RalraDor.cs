@@ -137,7 +137,7 @@ namespace RalraDor
             }
             if (tp.Equals(typeof(DateTime)) || tp.Equals(typeof(DateTime?)))
             {
-                return GetJDateTime(J, key);
+                return GetJDateTime(J, key).GetValueOrDefault();
             }
             if (tp.Equals(typeof(bool)) || tp.Equals(typeof(bool?)))
             {
@@ -752,7 +752,8 @@ namespace RalraDor
                         if (dlg.DialogResult != true) {
                             return false;
                         }
-                        _ClassLib = Path.Combine( folder, Path.ChangeExtension(txClassLibName.Text.Trim(), ".dtovx"));
+                        string libName = txClassLibName.Text.Trim();
+                        _ClassLib = Path.Combine( folder, Path.GetExtension(libName).ToLower() == ".dtovx" ? libName : libName + ".dtovx");
                     }
                 }
                 ClassLib = _ClassLib;
@@ -761,11 +762,12 @@ namespace RalraDor
             string libnamespace = "";
             if (System.IO.File.Exists(_ClassLib))
             {
-                j = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(_ClassLib));
+                j = ReadLib(_ClassLib);
                 if (j != null)
                 {
                     libnamespace = GetJString(j, "libnamespace");
                 }
+                else return false;
             }
             if (j == null)
             {

@@ -467,7 +467,7 @@ namespace RalraDor
                     prj = ((EnvDTE.ProjectItem)VSselection.Object).ContainingProject;
                 }
             }
-            if (prj != null)
+            if (prj != null && prj.Object is VSLangProj.VSProject)
             {
                 VSLangProj.VSProject p = (VSLangProj.VSProject)prj.Object;
                 LBox.Items.Add(new ListBoxItem()
@@ -527,6 +527,11 @@ namespace RalraDor
                             MessageBox.Show("Unable to load Assembly from file " + r.Path + " (" + ee.Message + ")");
                             return;
                         }
+                    }
+                    else
+                    {
+                        MessageBox.Show("Reference " + r.Name + " has no file path (not resolved)");
+                        return;
                     }
                 }
                 else
@@ -808,7 +813,7 @@ namespace RalraDor
                     return c;
                 }
 
-                var rc = GetChildrenOfType((FrameworkElement)c, ctp);
+                var rc = c is FrameworkElement ? GetChildrenOfType((FrameworkElement)c, ctp) : null;
 
                 if (rc != null) return rc;
             }

@@ -61,8 +61,9 @@ namespace TalnoRia
                 windowFrame.Show();
                 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Windows.MessageBox.Show(RalraDor.RalraDor.GetExceptionMessage(ex));
             }
 
         }

@@ -33,7 +33,7 @@ namespace TalnoRia
             if(!(sender is MenuCommand)) return;
             MenuCommand command = (MenuCommand)sender;
             EnvDTE80.DTE2 applicationObject = (EnvDTE80.DTE2)Package.GetGlobalService(typeof(EnvDTE.DTE));
-            System.Collections.Generic.IEnumerable<EnvDTE.UIHierarchyItem> selectedItems = (System.Collections.Generic.IEnumerable<EnvDTE.UIHierarchyItem>)applicationObject.ToolWindows.SolutionExplorer.SelectedItems;
+            System.Collections.Generic.IEnumerable<EnvDTE.UIHierarchyItem> selectedItems = ((System.Collections.IEnumerable)applicationObject.ToolWindows.SolutionExplorer.SelectedItems).OfType<EnvDTE.UIHierarchyItem>();
             if (selectedItems.Count() > 0)
             {
                 EnvDTE.ProjectItem projectItem = (selectedItems.First() as EnvDTE.UIHierarchyItem).Object as EnvDTE.ProjectItem;
@@ -78,7 +78,7 @@ namespace TalnoRia
         private void Execute(object sender, EventArgs e)
         {
             EnvDTE80.DTE2 applicationObject = (EnvDTE80.DTE2)Package.GetGlobalService(typeof(EnvDTE.DTE));
-            System.Collections.Generic.IEnumerable<EnvDTE.UIHierarchyItem> selectedItems = (System.Collections.Generic.IEnumerable<EnvDTE.UIHierarchyItem>)applicationObject.ToolWindows.SolutionExplorer.SelectedItems;
+            System.Collections.Generic.IEnumerable<EnvDTE.UIHierarchyItem> selectedItems = ((System.Collections.IEnumerable)applicationObject.ToolWindows.SolutionExplorer.SelectedItems).OfType<EnvDTE.UIHierarchyItem>();
 
             string libfile = "";
             EnvDTE.UIHierarchyItem item = null;
@@ -226,7 +226,7 @@ namespace TalnoRia
             if (parentItem != null && parentItem.ProjectItems != null)
             {
                 bool added = false;
-                foreach (EnvDTE.ProjectItem pi in parentItem.Collection)
+                foreach (EnvDTE.ProjectItem pi in parentItem.ProjectItems)
                 {
                     foreach (EnvDTE.Property prop in pi.Properties)
                     {

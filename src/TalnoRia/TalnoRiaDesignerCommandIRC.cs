@@ -31,7 +31,7 @@ namespace TalnoRia
             if (!(sender is System.ComponentModel.Design.MenuCommand)) return;
             System.ComponentModel.Design.MenuCommand command = (System.ComponentModel.Design.MenuCommand)sender;
             EnvDTE80.DTE2 applicationObject = (EnvDTE80.DTE2)Package.GetGlobalService(typeof(EnvDTE.DTE));
-            System.Collections.Generic.IEnumerable<EnvDTE.UIHierarchyItem> selectedItems = (System.Collections.Generic.IEnumerable<EnvDTE.UIHierarchyItem>)applicationObject.ToolWindows.SolutionExplorer.SelectedItems;
+            System.Collections.Generic.IEnumerable<EnvDTE.UIHierarchyItem> selectedItems = ((System.Collections.IEnumerable)applicationObject.ToolWindows.SolutionExplorer.SelectedItems).OfType<EnvDTE.UIHierarchyItem>();
             if (selectedItems.Count() > 0)
             {
                 EnvDTE.ProjectItem projectItem = (selectedItems.First() as EnvDTE.UIHierarchyItem).Object as EnvDTE.ProjectItem;
@@ -76,7 +76,7 @@ namespace TalnoRia
         private void Execute(object sender, EventArgs e)
         {
             EnvDTE80.DTE2 applicationObject = (EnvDTE80.DTE2)Package.GetGlobalService(typeof(EnvDTE.DTE));
-            System.Collections.Generic.IEnumerable<EnvDTE.UIHierarchyItem> selectedItems = (System.Collections.Generic.IEnumerable<EnvDTE.UIHierarchyItem>)applicationObject.ToolWindows.SolutionExplorer.SelectedItems;
+            System.Collections.Generic.IEnumerable<EnvDTE.UIHierarchyItem> selectedItems = ((System.Collections.IEnumerable)applicationObject.ToolWindows.SolutionExplorer.SelectedItems).OfType<EnvDTE.UIHierarchyItem>();
 
             string libfile = "";
             if (selectedItems.Count() > 0)
@@ -114,8 +114,9 @@ namespace TalnoRia
                 windowFrame.Show();
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Windows.MessageBox.Show(RalraDor.RalraDor.GetExceptionMessage(ex));
             }
         }
     }

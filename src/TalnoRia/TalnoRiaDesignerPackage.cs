@@ -24,6 +24,7 @@ namespace TalnoRia
         public static bool _initialized = false;
 
         public IVsRunningDocumentTable rdt { get; set; }
+        uint dwCookie = 0;
 
         protected override async Task InitializeAsync(CancellationToken cancellationToken, IProgress<ServiceProgressData> progress)
         {
@@ -35,7 +36,6 @@ namespace TalnoRia
                 await TalnoRiaDesignerCommandIRC.InitializeAsync(this);
                 await TalnoRiaDesignerCommandAddCSharp.InitializeAsync(this);
                 rdt = (IVsRunningDocumentTable)GetGlobalService(typeof(IVsRunningDocumentTable));
-                uint dwCookie = 0;
                 rdt.AdviseRunningDocTableEvents(this, out dwCookie);
                 _initialized = true;
             }
@@ -44,6 +44,7 @@ namespace TalnoRia
         {
             if(disposing)
             {    
+                if (rdt != null) rdt.UnadviseRunningDocTableEvents(dwCookie);
                 rdt = null;
             }
             base.Dispose(disposing);

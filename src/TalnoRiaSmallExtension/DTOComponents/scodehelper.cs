@@ -31,6 +31,7 @@ namespace RalraDor
 
             options.GenerateInMemory = true;
             CompilerResults results = provider.CompileAssemblyFromSource(options, nscode);
+            provider.Dispose();
 
             if (results.Errors.HasErrors)
             {
@@ -76,6 +77,7 @@ namespace RalraDor
 
             options.GenerateInMemory = false;
             CompilerResults results = provider.CompileAssemblyFromSource(options, pcode);
+            provider.Dispose();
 
             if (results.Errors.HasErrors)
             {

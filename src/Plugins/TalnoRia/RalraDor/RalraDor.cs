@@ -376,8 +376,8 @@ namespace RalraDor
 
             if (System.IO.File.Exists(shfle))
             {
-                DateTime dtsrc = System.IO.File.GetCreationTime(file);
-                DateTime dtshadow = System.IO.File.GetCreationTime(shfle);
+                DateTime dtsrc = System.IO.File.GetLastWriteTime(file);
+                DateTime dtshadow = System.IO.File.GetLastWriteTime(shfle);
 
                 if (dtsrc > dtshadow)
                 {
