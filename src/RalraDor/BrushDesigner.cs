@@ -611,7 +611,7 @@ namespace RalraDor
 
         public DTOBrush GetBrush()
         {
-            return new DTOBrush((Brush)IPreView.Fill, BType3.IsChecked == true ? ImageFile.Text.Trim() : null, AssemblyPath.Text);
+            return new DTOBrush(IPreView.Fill, BType3.IsChecked == true ? ImageFile.Text.Trim() : null, AssemblyPath.Text);
         }
 
         public void SetBrush(DTOBrush brush)

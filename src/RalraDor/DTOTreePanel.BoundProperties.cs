@@ -64,13 +64,13 @@ namespace RalraDor
                 this.SelectedItem.Control is System.Windows.Controls.ContentControl))
                 return;
 
-            RalraDor ralraDor = (RalraDor)RalraDor.GetParentOfType((FrameworkElement)this, typeof(RalraDor));
+            RalraDor ralraDor = (RalraDor)RalraDor.GetParentOfType(this, typeof(RalraDor));
             ralraDor.AddControl();
         }
 
         public virtual void DeleteControl()
         {
-            RalraDor ralraDor = (RalraDor)RalraDor.GetParentOfType((FrameworkElement)this, typeof(RalraDor));
+            RalraDor ralraDor = (RalraDor)RalraDor.GetParentOfType(this, typeof(RalraDor));
             ralraDor.DeleteControl();
         }
 

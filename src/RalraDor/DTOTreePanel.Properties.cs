@@ -85,7 +85,7 @@ namespace RalraDor
                             Brush brush = (Brush)pi.GetValue(src.Control);
 
                             DTOBrush newbrush = DTOBrushes.EditBrush(new DTOBrush(brush,
-                                (((object)brush is ImageBrush) && ((ImageBrush)(object)brush).ImageSource is System.Windows.Media.Imaging.BitmapImage && ((System.Windows.Media.Imaging.BitmapImage)((ImageBrush)(object)brush).ImageSource).UriSource?.IsAbsoluteUri == true ? ((System.Windows.Media.Imaging.BitmapImage)((ImageBrush)(object)brush).ImageSource).UriSource.AbsoluteUri : ""),
+                                ((brush is ImageBrush) && ((ImageBrush)brush).ImageSource is System.Windows.Media.Imaging.BitmapImage && ((System.Windows.Media.Imaging.BitmapImage)((ImageBrush)brush).ImageSource).UriSource?.IsAbsoluteUri == true ? ((System.Windows.Media.Imaging.BitmapImage)((ImageBrush)brush).ImageSource).UriSource.AbsoluteUri : ""),
                                 (src.PropertiesMetaData.ContainsKey(PropName + "_ImagePathInAssembly") ? src.PropertiesMetaData[PropName + "_ImagePathInAssembly"].ToString() : "")),
                                 SPBrushRect, "");
 

@@ -539,9 +539,9 @@ namespace RalraDor
             }
             if (el is Decorator)
             {
-                if (((Decorator)(FrameworkElement)el).Child != null && ((Decorator)(FrameworkElement)el).Child is FrameworkElement)
+                if (((Decorator)el).Child != null && ((Decorator)el).Child is FrameworkElement)
                 {
-                    if (_focusto((FrameworkElement)((Decorator)(FrameworkElement)el).Child))
+                    if (_focusto((FrameworkElement)((Decorator)el).Child))
                         return true;
                 }
             }
@@ -549,9 +549,9 @@ namespace RalraDor
 
             if (el is ContentControl)
             {
-                if (((ContentControl)(FrameworkElement)el).Content is FrameworkElement)
+                if (((ContentControl)el).Content is FrameworkElement)
                 {
-                    if (_focusto((FrameworkElement)((ContentControl)(FrameworkElement)el).Content))
+                    if (_focusto((FrameworkElement)((ContentControl)el).Content))
                         return true;
                 }
             }

@@ -96,7 +96,7 @@ namespace RalraDor
 				{
 					string cl = TB.Text;
 
-					Grid g = (Grid)GetParentOfType<Grid>(this);
+					Grid g = GetParentOfType<Grid>(this);
 
 					if (g == null)
 						return;

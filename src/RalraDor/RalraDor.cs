@@ -133,7 +133,7 @@ namespace RalraDor
                         ((TabItem)e.Source).IsSelected = true;
                         ((TabItem)e.Source).Dispatcher.Invoke(delegate { }, System.Windows.Threading.DispatcherPriority.ContextIdle);
                     }
-                    catch (Exception ee) { }
+                    catch (Exception) { }
                 }
             }
 

@@ -108,8 +108,8 @@ namespace RalraDor {
                 string rez = "";
                 RalraDorControl prt = RalraDor.GetParentOfType<RalraDorControl>(this);
                 while (prt != null) {
-                    if ((prt as RalraDorControl).Added) return rez;
-                    rez = (prt as RalraDorControl).CID.ToString() + (string.IsNullOrWhiteSpace(rez) ? "" : "." + rez);
+                    if (prt.Added) return rez;
+                    rez = prt.CID.ToString() + (string.IsNullOrWhiteSpace(rez) ? "" : "." + rez);
                     prt = RalraDor.GetParentOfType<RalraDorControl>(prt);
                 }
                 return rez;
@@ -121,8 +121,8 @@ namespace RalraDor {
                 string rez = "";
                 RalraDorControl prt = RalraDor.GetParentOfType<RalraDorControl>(this);
                 while (prt != null) {
-                    if ((prt as RalraDorControl).Added) return rez;
-                    rez = (prt as RalraDorControl).controlName + (string.IsNullOrWhiteSpace(rez) ? "" : "." + rez);
+                    if (prt.Added) return rez;
+                    rez = prt.controlName + (string.IsNullOrWhiteSpace(rez) ? "" : "." + rez);
                     prt = RalraDor.GetParentOfType<RalraDorControl>(prt);
                 }
                 return rez;
@@ -827,7 +827,7 @@ namespace RalraDor {
             string rez = this.ControlName;
             var prt = this.Parent as RalraDorControl;
             while (prt != null) {
-                rez = (prt as RalraDorControl).ControlName + " \\ " + rez;
+                rez = prt.ControlName + " \\ " + rez;
                 prt = prt.Parent as RalraDorControl;
             }
             return rez;
@@ -900,9 +900,9 @@ namespace RalraDor {
                 if (RalraDor.iscut) {
                     RemFromParent(src);
                     ord = jsrc.Items.IndexOf(this);
-                    if (jsrc.Control is Panel) ((Panel)jsrc.Control).Children.Insert(ord, ((FrameworkElement)src.Control));
-                    else if (jsrc.Control is ItemsControl) ((ItemsControl)jsrc.Control).Items.Insert(ord, ((FrameworkElement)src.Control));
-                    jsrc.Items.Insert(ord, ((FrameworkElement)src));
+                    if (jsrc.Control is Panel) ((Panel)jsrc.Control).Children.Insert(ord, src.Control);
+                    else if (jsrc.Control is ItemsControl) ((ItemsControl)jsrc.Control).Items.Insert(ord, src.Control);
+                    jsrc.Items.Insert(ord, src);
                     src.IsExpanded = true;
                 }
                 else {
@@ -943,9 +943,9 @@ namespace RalraDor {
                 if (RalraDor.iscut) {
                     RemFromParent(src);
                     ord = jsrc.Items.IndexOf(this);
-                    if (jsrc.Control is Panel) ((Panel)jsrc.Control).Children.Insert(ord + 1, ((FrameworkElement)src.Control));
-                    else if (jsrc.Control is ItemsControl) ((ItemsControl)jsrc.Control).Items.Insert(ord + 1, ((FrameworkElement)src.Control));
-                    jsrc.Items.Insert(ord + 1, ((FrameworkElement)src));
+                    if (jsrc.Control is Panel) ((Panel)jsrc.Control).Children.Insert(ord + 1, src.Control);
+                    else if (jsrc.Control is ItemsControl) ((ItemsControl)jsrc.Control).Items.Insert(ord + 1, src.Control);
+                    jsrc.Items.Insert(ord + 1, src);
                     src.IsExpanded = true;
                 }
                 else {
@@ -982,11 +982,11 @@ namespace RalraDor {
             btPin.Click += (ss, aa) => {
                 if (RalraDor.iscut) {
                     RemFromParent(src);
-                    if (this.Control is Panel) ((Panel)this.Control).Children.Add(((FrameworkElement)src.Control));
-                    else if (this.Control is ItemsControl) ((ItemsControl)this.Control).Items.Add(((FrameworkElement)src.Control));
-                    else if (this.Control is Decorator) ((Decorator)this.Control).Child = (FrameworkElement)src.Control;
-                    else if (this.Control is ContentControl) ((ContentControl)this.Control).Content = (FrameworkElement)src.Control;
-                    this.Items.Add(((FrameworkElement)src));
+                    if (this.Control is Panel) ((Panel)this.Control).Children.Add(src.Control);
+                    else if (this.Control is ItemsControl) ((ItemsControl)this.Control).Items.Add(src.Control);
+                    else if (this.Control is Decorator) ((Decorator)this.Control).Child = src.Control;
+                    else if (this.Control is ContentControl) ((ContentControl)this.Control).Content = src.Control;
+                    this.Items.Add(src);
                     src.IsExpanded = true;
                 }
                 else {
@@ -1029,11 +1029,11 @@ namespace RalraDor {
                     RemFromParent(this);
 
                     if (RalraDor.iscut) {
-                        if (jsrc.Control is Panel) ((Panel)jsrc.Control).Children.Insert(ord, ((FrameworkElement)src.Control));
-                        else if (jsrc.Control is ItemsControl) ((ItemsControl)jsrc.Control).Items.Insert(ord, ((FrameworkElement)src.Control));
-                        else if (jsrc.Control is Decorator) ((Decorator)jsrc.Control).Child = (FrameworkElement)src.Control;
-                        else if (jsrc.Control is ContentControl) ((ContentControl)jsrc.Control).Content = (FrameworkElement)src.Control;
-                        jsrc.Items.Insert(ord, ((FrameworkElement)src));
+                        if (jsrc.Control is Panel) ((Panel)jsrc.Control).Children.Insert(ord, src.Control);
+                        else if (jsrc.Control is ItemsControl) ((ItemsControl)jsrc.Control).Items.Insert(ord, src.Control);
+                        else if (jsrc.Control is Decorator) ((Decorator)jsrc.Control).Child = src.Control;
+                        else if (jsrc.Control is ContentControl) ((ContentControl)jsrc.Control).Content = src.Control;
+                        jsrc.Items.Insert(ord, src);
                         src.IsExpanded = true;
                     }
                     else {
@@ -1042,17 +1042,17 @@ namespace RalraDor {
                         src.RemParentIDPath = "";
                         src = dv.Paste(jsrc, js, ord);
                     }
-                    if (src.Control is Panel) ((Panel)src.Control).Children.Add(((FrameworkElement)this.Control));
-                    else if (src.Control is ItemsControl) ((ItemsControl)src.Control).Items.Add(((FrameworkElement)this.Control));
-                    else if (src.Control is Decorator) ((Decorator)src.Control).Child = (FrameworkElement)this.Control;
-                    else if (src.Control is ContentControl) ((ContentControl)src.Control).Content = (FrameworkElement)this.Control;
+                    if (src.Control is Panel) ((Panel)src.Control).Children.Add(this.Control);
+                    else if (src.Control is ItemsControl) ((ItemsControl)src.Control).Items.Add(this.Control);
+                    else if (src.Control is Decorator) ((Decorator)src.Control).Child = this.Control;
+                    else if (src.Control is ContentControl) ((ContentControl)src.Control).Content = this.Control;
 
                     try {
                         jsrc.Control.Dispatcher.Invoke(new Action(() => { }), DispatcherPriority.ContextIdle, null);
                         src.Control.Dispatcher.Invoke(new Action(() => { }), DispatcherPriority.ContextIdle, null);
                     }
                     catch (Exception exi) { MessageBox.Show(RalraDor.GetExceptionMessage(exi)); }
-                    src.Items.Add(((FrameworkElement)this));
+                    src.Items.Add(this);
 
                     if (!src.Added) {
                         if (!src.PropertiesChanged.Contains("VisualTreeLocation"))
@@ -1089,23 +1089,23 @@ namespace RalraDor {
                 RemFromParent(src);
                 int bord = jrc.Items.IndexOf(this);
                 RemFromParent(this);
-                if (jrc.Control is Panel) ((Panel)jrc.Control).Children.Insert(bord, ((FrameworkElement)src.Control));
-                else if (jrc.Control is ItemsControl) ((ItemsControl)jrc.Control).Items.Insert(bord, ((FrameworkElement)src.Control));
-                else if (jrc.Control is Decorator) ((Decorator)jrc.Control).Child = (FrameworkElement)src.Control;
-                else if (jrc.Control is ContentControl) ((ContentControl)jrc.Control).Content = (FrameworkElement)src.Control;
-                if (srcp.Control is Panel) ((Panel)srcp.Control).Children.Insert(sord, ((FrameworkElement)this.Control));
-                else if (srcp.Control is ItemsControl) ((ItemsControl)srcp.Control).Items.Insert(sord, ((FrameworkElement)this.Control));
-                else if (srcp.Control is Decorator) ((Decorator)srcp.Control).Child = (FrameworkElement)this.Control;
-                else if (srcp.Control is ContentControl) ((ContentControl)srcp.Control).Content = (FrameworkElement)this.Control;
+                if (jrc.Control is Panel) ((Panel)jrc.Control).Children.Insert(bord, src.Control);
+                else if (jrc.Control is ItemsControl) ((ItemsControl)jrc.Control).Items.Insert(bord, src.Control);
+                else if (jrc.Control is Decorator) ((Decorator)jrc.Control).Child = src.Control;
+                else if (jrc.Control is ContentControl) ((ContentControl)jrc.Control).Content = src.Control;
+                if (srcp.Control is Panel) ((Panel)srcp.Control).Children.Insert(sord, this.Control);
+                else if (srcp.Control is ItemsControl) ((ItemsControl)srcp.Control).Items.Insert(sord, this.Control);
+                else if (srcp.Control is Decorator) ((Decorator)srcp.Control).Child = this.Control;
+                else if (srcp.Control is ContentControl) ((ContentControl)srcp.Control).Content = this.Control;
                 try {
                     jrc.Control.Dispatcher.Invoke(new Action(() => { }), DispatcherPriority.ContextIdle, null);
                     srcp.Control.Dispatcher.Invoke(new Action(() => { }), DispatcherPriority.ContextIdle, null);
                 }
                 catch (Exception exi) { MessageBox.Show(RalraDor.GetExceptionMessage(exi)); }
 
-                if (bord < jrc.Items.Count) jrc.Items.Insert(bord, ((FrameworkElement)src)); else jrc.Items.Add(((FrameworkElement)src));
+                if (bord < jrc.Items.Count) jrc.Items.Insert(bord, src); else jrc.Items.Add(src);
                 src.IsExpanded = true;
-                if (sord < srcp.Items.Count) srcp.Items.Insert(sord, ((FrameworkElement)this)); else srcp.Items.Add(((FrameworkElement)this));
+                if (sord < srcp.Items.Count) srcp.Items.Insert(sord, this); else srcp.Items.Add(this);
                 this.IsExpanded = true;
                 copied = null;
 
@@ -1130,13 +1130,13 @@ namespace RalraDor {
 
         }
         static void RemFromParent(RalraDorControl src) {
-            if (src.Control.Parent is Panel) ((Panel)src.Control.Parent).Children.Remove(((FrameworkElement)src.Control));
-            else if (src.Control.Parent is ItemsControl) ((ItemsControl)src.Control.Parent).Items.Remove(((FrameworkElement)src.Control));
+            if (src.Control.Parent is Panel) ((Panel)src.Control.Parent).Children.Remove(src.Control);
+            else if (src.Control.Parent is ItemsControl) ((ItemsControl)src.Control.Parent).Items.Remove(src.Control);
             else if (src.Control.Parent is Decorator) ((Decorator)src.Control.Parent).Child = null;
             else if (src.Control.Parent is ContentControl) ((ContentControl)src.Control.Parent).Content = null;
             RalraDorControl prtt = RalraDor.GetParentOfType<RalraDorControl>(src);
             if (prtt != null)
-                prtt.Items.Remove(((FrameworkElement)src));
+                prtt.Items.Remove(src);
         }
 
         public VISUALTREELOCATION VisualTreeLocation {
@@ -1201,7 +1201,7 @@ namespace RalraDor {
                             }
                         }
                         if (pord >= 0)
-                            if (prnt == this.Parent && ((prnt as ItemsControl).Items.IndexOf(this) == pord)) pord = -1;
+                            if (prnt == this.Parent && (prnt.Items.IndexOf(this) == pord)) pord = -1;
                     }
                 }
                 object previous = pord >= 0 ? prnt.Items[pord] : null;
@@ -1562,10 +1562,10 @@ namespace RalraDor {
                                         jo.Add("Depth", eff.ShadowDepth);
                                         jo.Add("Direction", eff.Direction);
                                         jo.Add("BRadius", eff.BlurRadius);
-                                        jo.Add("a", (byte)eff.Color.A);
-                                        jo.Add("r", (byte)eff.Color.R);
-                                        jo.Add("g", (byte)eff.Color.G);
-                                        jo.Add("b", (byte)eff.Color.B);
+                                        jo.Add("a", eff.Color.A);
+                                        jo.Add("r", eff.Color.R);
+                                        jo.Add("g", eff.Color.G);
+                                        jo.Add("b", eff.Color.B);
 
                                         props.Add("Shadow", jo);
                                     }
@@ -2353,7 +2353,7 @@ namespace RalraDor {
                             else if (pi.PropertyType.IsEnum) {
                                 if (jt.Value is JObject) {
                                     JObject jo = (JObject)jt.Value;
-                                    if ((object)jo["value"] != null)
+                                    if (jo["value"] != null)
                                         try {
                                             pi.SetValue(Control, Convert.ChangeType(jo["value"], pi.PropertyType));
                                         }

@@ -34,7 +34,7 @@ namespace TalnoRia
             System.Collections.Generic.IEnumerable<EnvDTE.UIHierarchyItem> selectedItems = ((System.Collections.IEnumerable)applicationObject.ToolWindows.SolutionExplorer.SelectedItems).OfType<EnvDTE.UIHierarchyItem>();
             if (selectedItems.Count() > 0)
             {
-                EnvDTE.ProjectItem projectItem = (selectedItems.First() as EnvDTE.UIHierarchyItem).Object as EnvDTE.ProjectItem;
+                EnvDTE.ProjectItem projectItem = selectedItems.First().Object as EnvDTE.ProjectItem;
                 if (projectItem != null && projectItem.Kind == EnvDTE.Constants.vsProjectItemKindPhysicalFile)
                 {
                     foreach (EnvDTE.Property prop in projectItem.Properties)
@@ -81,7 +81,7 @@ namespace TalnoRia
             string libfile = "";
             if (selectedItems.Count() > 0)
             {
-                EnvDTE.ProjectItem projectItem = (selectedItems.First() as EnvDTE.UIHierarchyItem).Object as EnvDTE.ProjectItem;
+                EnvDTE.ProjectItem projectItem = selectedItems.First().Object as EnvDTE.ProjectItem;
                 if (projectItem != null && projectItem.Kind == EnvDTE.Constants.vsProjectItemKindPhysicalFile)
                 {
                     foreach (EnvDTE.Property prop in projectItem.Properties)
