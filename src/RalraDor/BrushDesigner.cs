@@ -15,7 +15,7 @@ namespace RalraDor
     /// </summary>
     public class BrushDesigner : Grid
     {
-        public Rectangle IPreView = new Rectangle();
+        public Rectangle Preview = new Rectangle();
         public RadioButton BType0 = new RadioButton();
         public RadioButton BType1 = new RadioButton();
         public RadioButton BType2 = new RadioButton();
@@ -47,18 +47,18 @@ namespace RalraDor
             MinWidth = 450;
             MinHeight = 500;
 
-            IPreView.Width = 200;
-            IPreView.Height = 200;
+            Preview.Width = 200;
+            Preview.Height = 200;
 
-            IPreView.Fill = new SolidColorBrush(Colors.White);
+            Preview.Fill = new SolidColorBrush(Colors.White);
 
             RowDefinitions.Add(new RowDefinition());
             RowDefinitions.Add(new RowDefinition());
-            IPreView.Margin = new Thickness(5);
+            Preview.Margin = new Thickness(5);
 
-            Children.Add(IPreView);
+            Children.Add(Preview);
 
-            BType0.GroupName = "BgushTypeGroup"; BType1.GroupName = "BgushTypeGroup"; BType2.GroupName = "BgushTypeGroup"; BType3.GroupName = "BgushTypeGroup";
+            BType0.GroupName = "BrushTypeGroup"; BType1.GroupName = "BrushTypeGroup"; BType2.GroupName = "BrushTypeGroup"; BType3.GroupName = "BrushTypeGroup";
             TextBlock lb = new TextBlock();
             lb.Text = "Fill:";
             BType0.Content = "No gradients. Color."; BType1.Content = "Linear gradients"; BType2.Content = "Radial gradients"; BType3.Content = "Image";
@@ -82,11 +82,11 @@ namespace RalraDor
             GradientBrushPanel.Children.Add(g_lb);
             GradientBrushPanel.VerticalAlignment = VerticalAlignment.Center;
 
-            StackPanel gbcific = new StackPanel();
+            StackPanel gradientColorButtons = new StackPanel();
             Button PlusB = new Button { VerticalContentAlignment = VerticalAlignment.Center, Width = 15, Padding = new Thickness(1), Content = "+", Margin = new Thickness(1, 0, 1, 1) };
             Button MinusB = new Button { VerticalContentAlignment = VerticalAlignment.Center, Width = 15, Padding = new Thickness(1), Content = "-", Margin = new Thickness(1, 0, 1, 1) };
-            gbcific.Children.Add(PlusB);
-            gbcific.Children.Add(MinusB);
+            gradientColorButtons.Children.Add(PlusB);
+            gradientColorButtons.Children.Add(MinusB);
 
             GradientBrushColors.Width = 111;
             GradientBrushColors.HorizontalAlignment = HorizontalAlignment.Left;
@@ -94,7 +94,7 @@ namespace RalraDor
 
             StackPanel colors_StackPanel = new StackPanel();
             colors_StackPanel.Orientation = Orientation.Horizontal;
-            colors_StackPanel.Children.Add(GradientBrushColors); colors_StackPanel.Children.Add(gbcific);
+            colors_StackPanel.Children.Add(GradientBrushColors); colors_StackPanel.Children.Add(gradientColorButtons);
 
             GradientBrushPanel.Children.Add(colors_StackPanel);
 
@@ -226,21 +226,21 @@ namespace RalraDor
             ImageBrushPanel.Visibility = Visibility.Collapsed;
 
             // main grid
-            Grid RowadDbrtsCol = new Grid();
-            RowadDbrtsCol.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
-            RowadDbrtsCol.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
-            RowadDbrtsCol.Children.Add(btypes);
+            Grid brushTypeGrid = new Grid();
+            brushTypeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
+            brushTypeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
+            brushTypeGrid.Children.Add(btypes);
 
-            RowadDbrtsCol.Children.Add(SolidBrushPanel);
+            brushTypeGrid.Children.Add(SolidBrushPanel);
 
             GradientBrushPanel.Visibility = Visibility.Collapsed;
-            RowadDbrtsCol.Children.Add(GradientBrushPanel);
-            RowadDbrtsCol.Children.Add(ImageBrushPanel);
+            brushTypeGrid.Children.Add(GradientBrushPanel);
+            brushTypeGrid.Children.Add(ImageBrushPanel);
             Grid.SetColumn(SolidBrushPanel, 1); Grid.SetColumn(GradientBrushPanel, 1); Grid.SetColumn(ImageBrushPanel, 1);
 
-            Children.Add(RowadDbrtsCol);
+            Children.Add(brushTypeGrid);
 
-            Grid.SetRow(RowadDbrtsCol, 1);
+            Grid.SetRow(brushTypeGrid, 1);
 
             SolidBrushColor.SelectedEvent = new Action<DTOColorSelector>(SolidColorSelected);
             BType0.IsChecked = true;
@@ -262,14 +262,14 @@ namespace RalraDor
             CenterY = Math.Round(CenterY + 0.1, 1);
             if (GradientBrushColors.Items.Count == 0 || Stop_Count.Text.Trim() == "" || int.Parse(Stop_Count.Text) < 1)
             {
-                IPreView.Fill = new SolidColorBrush(Colors.White);
+                Preview.Fill = new SolidColorBrush(Colors.White);
                 return;
             }
             Color[] colors = new Color[GradientBrushColors.Items.Count];
             for (int i = 0; i < GradientBrushColors.Items.Count; i++)
                 colors[i] = (((GradientBrushColors.Items[i] as DTOColorSelector).color.Fill) as SolidColorBrush).Color;
 
-            IPreView.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), new Point(CenterX, CenterY)).brush;
+            Preview.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), new Point(CenterX, CenterY)).brush;
         }
 
         private void CM_MRight_Click(object sender, RoutedEventArgs e)
@@ -280,14 +280,14 @@ namespace RalraDor
             CenterX = Math.Round(CenterX + 0.1, 1);
             if (GradientBrushColors.Items.Count == 0 || Stop_Count.Text.Trim() == "" || int.Parse(Stop_Count.Text) < 1)
             {
-                IPreView.Fill = new SolidColorBrush(Colors.White);
+                Preview.Fill = new SolidColorBrush(Colors.White);
                 return;
             }
             Color[] colors = new Color[GradientBrushColors.Items.Count];
             for (int i = 0; i < GradientBrushColors.Items.Count; i++)
                 colors[i] = (((GradientBrushColors.Items[i] as DTOColorSelector).color.Fill) as SolidColorBrush).Color;
 
-            IPreView.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), new Point(CenterX, CenterY)).brush;
+            Preview.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), new Point(CenterX, CenterY)).brush;
         }
 
         private void CM_MLeft_Click(object sender, RoutedEventArgs e)
@@ -298,14 +298,14 @@ namespace RalraDor
             CenterX = Math.Round(CenterX - 0.1, 1);
             if (GradientBrushColors.Items.Count == 0 || Stop_Count.Text.Trim() == "" || int.Parse(Stop_Count.Text) < 1)
             {
-                IPreView.Fill = new SolidColorBrush(Colors.White);
+                Preview.Fill = new SolidColorBrush(Colors.White);
                 return;
             }
             Color[] colors = new Color[GradientBrushColors.Items.Count];
             for (int i = 0; i < GradientBrushColors.Items.Count; i++)
                 colors[i] = (((GradientBrushColors.Items[i] as DTOColorSelector).color.Fill) as SolidColorBrush).Color;
 
-            IPreView.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), new Point(CenterX, CenterY)).brush;
+            Preview.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), new Point(CenterX, CenterY)).brush;
         }
 
         private void CM_MTop_Click(object sender, RoutedEventArgs e)
@@ -316,14 +316,14 @@ namespace RalraDor
             CenterY = Math.Round(CenterY - 0.1, 1);
             if (GradientBrushColors.Items.Count == 0 || Stop_Count.Text.Trim() == "" || int.Parse(Stop_Count.Text) < 1)
             {
-                IPreView.Fill = new SolidColorBrush(Colors.White);
+                Preview.Fill = new SolidColorBrush(Colors.White);
                 return;
             }
             Color[] colors = new Color[GradientBrushColors.Items.Count];
             for (int i = 0; i < GradientBrushColors.Items.Count; i++)
                 colors[i] = (((GradientBrushColors.Items[i] as DTOColorSelector).color.Fill) as SolidColorBrush).Color;
 
-            IPreView.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), new Point(CenterX, CenterY)).brush;
+            Preview.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), new Point(CenterX, CenterY)).brush;
         }
         /// <summary>
         /// Очистка панелей
@@ -337,34 +337,34 @@ namespace RalraDor
             Y = 0;
             ImageFile.Text = "";
             IBOpacity.Value = 1;
-            IPreView.Fill = new SolidColorBrush(Colors.White);
+            Preview.Fill = new SolidColorBrush(Colors.White);
         }
 
         private void IBOpacity_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             if (ImageFile.Text.Trim() == "")
             {
-                IPreView.Fill = new SolidColorBrush(Colors.White);
+                Preview.Fill = new SolidColorBrush(Colors.White);
                 return;
             }
-            IPreView.Fill = DTOBrushes.GetBrush(3, null, 0, new Point(0, 0), ImageFile.Text.Trim(), IBStretch.SelectedIndex, IBAlign.SelectedIndex, IBOpacity.Value).brush;
+            Preview.Fill = DTOBrushes.GetBrush(3, null, 0, new Point(0, 0), ImageFile.Text.Trim(), IBStretch.SelectedIndex, IBAlign.SelectedIndex, IBOpacity.Value).brush;
         }
 
         private void IBAlign_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (ImageFile.Text.Trim() == "")
-                IPreView.Fill = new SolidColorBrush(Colors.White);
+                Preview.Fill = new SolidColorBrush(Colors.White);
             else
-                IPreView.Fill = DTOBrushes.GetBrush(3, null, 0, new Point(0, 0), ImageFile.Text.Trim(), IBStretch.SelectedIndex, IBAlign.SelectedIndex, IBOpacity.Value).brush;
+                Preview.Fill = DTOBrushes.GetBrush(3, null, 0, new Point(0, 0), ImageFile.Text.Trim(), IBStretch.SelectedIndex, IBAlign.SelectedIndex, IBOpacity.Value).brush;
             ShowStatus();
         }
 
         private void IBStretch_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (ImageFile.Text.Trim() == "")
-                IPreView.Fill = new SolidColorBrush(Colors.White);
+                Preview.Fill = new SolidColorBrush(Colors.White);
             else
-                IPreView.Fill = DTOBrushes.GetBrush(3, null, 0, new Point(0, 0), ImageFile.Text.Trim(), IBStretch.SelectedIndex, IBAlign.SelectedIndex, IBOpacity.Value).brush;
+                Preview.Fill = DTOBrushes.GetBrush(3, null, 0, new Point(0, 0), ImageFile.Text.Trim(), IBStretch.SelectedIndex, IBAlign.SelectedIndex, IBOpacity.Value).brush;
             ShowStatus();
         }
 
@@ -385,7 +385,7 @@ namespace RalraDor
             {
                 ImageFile.Text = childDialog.FileName;
                 LastImagePath = System.IO.Path.GetDirectoryName(childDialog.FileName);
-                IPreView.Fill = DTOBrushes.GetBrush(3, null, 0, new Point(0, 0), ImageFile.Text.Trim(), IBStretch.SelectedIndex, IBAlign.SelectedIndex, IBOpacity.Value, true).brush;
+                Preview.Fill = DTOBrushes.GetBrush(3, null, 0, new Point(0, 0), ImageFile.Text.Trim(), IBStretch.SelectedIndex, IBAlign.SelectedIndex, IBOpacity.Value, true).brush;
             }
         }
 
@@ -402,14 +402,14 @@ namespace RalraDor
 
             if (GradientBrushColors.Items.Count == 0 || Stop_Count.Text.Trim() == "" || int.Parse(Stop_Count.Text) < 1)
             {
-                IPreView.Fill = new SolidColorBrush(Colors.White);
+                Preview.Fill = new SolidColorBrush(Colors.White);
                 return;
             }
             Color[] colors = new Color[GradientBrushColors.Items.Count];
             for (int i = 0; i < GradientBrushColors.Items.Count; i++)
                 colors[i] = (((GradientBrushColors.Items[i] as DTOColorSelector).color.Fill) as SolidColorBrush).Color;
 
-            IPreView.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), new Point(X, Y)).brush;
+            Preview.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), new Point(X, Y)).brush;
         }
 
         private void CM_RtR_Click(object sender, RoutedEventArgs e)
@@ -425,14 +425,14 @@ namespace RalraDor
 
             if (GradientBrushColors.Items.Count == 0 || Stop_Count.Text.Trim() == "" || int.Parse(Stop_Count.Text) < 1)
             {
-                IPreView.Fill = new SolidColorBrush(Colors.White);
+                Preview.Fill = new SolidColorBrush(Colors.White);
                 return;
             }
             Color[] colors = new Color[GradientBrushColors.Items.Count];
             for (int i = 0; i < GradientBrushColors.Items.Count; i++)
                 colors[i] = (((GradientBrushColors.Items[i] as DTOColorSelector).color.Fill) as SolidColorBrush).Color;
 
-            IPreView.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), new Point(X, Y)).brush;
+            Preview.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), new Point(X, Y)).brush;
         }
 
         private void CM_RemColor_Click(object sender, RoutedEventArgs e)
@@ -443,14 +443,14 @@ namespace RalraDor
             GradientBrushColors.Items.Remove(GradientBrushColors.SelectedItem);
             if (GradientBrushColors.Items.Count == 0 || Stop_Count.Text.Trim() == "" || int.Parse(Stop_Count.Text) < 1)
             {
-                IPreView.Fill = new SolidColorBrush(Colors.White);
+                Preview.Fill = new SolidColorBrush(Colors.White);
                 return;
             }
             Color[] colors = new Color[GradientBrushColors.Items.Count];
             for (int i = 0; i < GradientBrushColors.Items.Count; i++)
                 colors[i] = (((GradientBrushColors.Items[i] as DTOColorSelector).color.Fill) as SolidColorBrush).Color;
 
-            IPreView.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), BType1.IsChecked == true ? new Point(X, Y) : new Point(CenterX, CenterY)).brush;
+            Preview.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), BType1.IsChecked == true ? new Point(X, Y) : new Point(CenterX, CenterY)).brush;
         }
 
         private void Stop_Count_LostFocus(object sender, RoutedEventArgs e)
@@ -459,7 +459,7 @@ namespace RalraDor
             {
                 if (GradientBrushColors.Items.Count == 0 || Stop_Count.Text.Trim() == "" || int.Parse(Stop_Count.Text) < 1)
                 {
-                    IPreView.Fill = new SolidColorBrush(Colors.White);
+                    Preview.Fill = new SolidColorBrush(Colors.White);
                     return;
                 }
 
@@ -467,7 +467,7 @@ namespace RalraDor
                 for (int i = 0; i < GradientBrushColors.Items.Count; i++)
                     colors[i] = (((GradientBrushColors.Items[i] as DTOColorSelector).color.Fill) as SolidColorBrush).Color;
 
-                IPreView.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), BType1.IsChecked == true ? new Point(X, Y) : new Point(CenterX, CenterY)).brush;
+                Preview.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), BType1.IsChecked == true ? new Point(X, Y) : new Point(CenterX, CenterY)).brush;
             }
         }
 
@@ -492,28 +492,28 @@ namespace RalraDor
 
             if (GradientBrushColors.Items.Count == 0 || Stop_Count.Text.Trim() == "" || int.Parse(Stop_Count.Text) < 1)
             {
-                IPreView.Fill = new SolidColorBrush(Colors.White);
+                Preview.Fill = new SolidColorBrush(Colors.White);
                 return;
             }
             Color[] colors = new Color[GradientBrushColors.Items.Count];
             for (int i = 0; i < GradientBrushColors.Items.Count; i++)
                 colors[i] = (((GradientBrushColors.Items[i] as DTOColorSelector).color.Fill) as SolidColorBrush).Color;
 
-            IPreView.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), BType1.IsChecked == true ? new Point(X, Y) : new Point(CenterX, CenterY)).brush;
+            Preview.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), BType1.IsChecked == true ? new Point(X, Y) : new Point(CenterX, CenterY)).brush;
         }
 
         private void ColorChanged(DTOColorSelector selector)
         {
             if (GradientBrushColors.Items.Count == 0 || Stop_Count.Text.Trim() == "" || int.Parse(Stop_Count.Text) < 1)
             {
-                IPreView.Fill = new SolidColorBrush(Colors.White);
+                Preview.Fill = new SolidColorBrush(Colors.White);
                 return;
             }
             Color[] colors = new Color[GradientBrushColors.Items.Count];
             for (int i = 0; i < GradientBrushColors.Items.Count; i++)
                 colors[i] = (((GradientBrushColors.Items[i] as DTOColorSelector).color.Fill) as SolidColorBrush).Color;
 
-            IPreView.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), BType1.IsChecked == true ? new Point(X, Y) : new Point(CenterX, CenterY)).brush;
+            Preview.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), BType1.IsChecked == true ? new Point(X, Y) : new Point(CenterX, CenterY)).brush;
         }
 
         private void BType_Checked(object sender, RoutedEventArgs e)
@@ -521,7 +521,7 @@ namespace RalraDor
             ShowStatus();
             if (BType0.IsChecked == true)
             {
-                IPreView.Fill = new SolidColorBrush((SolidBrushColor.color.Fill as SolidColorBrush).Color);
+                Preview.Fill = new SolidColorBrush((SolidBrushColor.color.Fill as SolidColorBrush).Color);
                 return;
             }
             else if (BType1.IsChecked == true || BType2.IsChecked == true)
@@ -529,21 +529,21 @@ namespace RalraDor
 
                 if (GradientBrushColors.Items.Count == 0 || Stop_Count.Text.Trim() == "" || int.Parse(Stop_Count.Text) < 1)
                 {
-                    IPreView.Fill = new SolidColorBrush(Colors.White);
+                    Preview.Fill = new SolidColorBrush(Colors.White);
                     return;
                 }
                 Color[] colors = new Color[GradientBrushColors.Items.Count];
                 for (int i = 0; i < GradientBrushColors.Items.Count; i++)
                     colors[i] = (((GradientBrushColors.Items[i] as DTOColorSelector).color.Fill) as SolidColorBrush).Color;
 
-                IPreView.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), BType1.IsChecked == true ? new Point(X, Y) : new Point(CenterX, CenterY)).brush;
+                Preview.Fill = DTOBrushes.GetBrush(BType1.IsChecked == true ? 1 : 2, colors, int.Parse(Stop_Count.Text), BType1.IsChecked == true ? new Point(X, Y) : new Point(CenterX, CenterY)).brush;
             }
             else
             {
                 if (ImageFile.Text.Trim() == "")
-                    IPreView.Fill = new SolidColorBrush(Colors.White);
+                    Preview.Fill = new SolidColorBrush(Colors.White);
                 else
-                    IPreView.Fill = DTOBrushes.GetBrush(3, null, 0, new Point(0, 0), ImageFile.Text.Trim(), IBStretch.SelectedIndex, IBAlign.SelectedIndex, IBOpacity.Value).brush;
+                    Preview.Fill = DTOBrushes.GetBrush(3, null, 0, new Point(0, 0), ImageFile.Text.Trim(), IBStretch.SelectedIndex, IBAlign.SelectedIndex, IBOpacity.Value).brush;
             }
         }
         /// <summary>
@@ -551,7 +551,7 @@ namespace RalraDor
         /// </summary>
         public void SolidColorSelected(DTOColorSelector selector)
         {
-            IPreView.Fill = new SolidColorBrush((SolidBrushColor.color.Fill as SolidColorBrush).Color);
+            Preview.Fill = new SolidColorBrush((SolidBrushColor.color.Fill as SolidColorBrush).Color);
         }
 
         private void ShowStatus()
@@ -611,7 +611,7 @@ namespace RalraDor
 
         public DTOBrush GetBrush()
         {
-            return new DTOBrush(IPreView.Fill, BType3.IsChecked == true ? ImageFile.Text.Trim() : null, AssemblyPath.Text);
+            return new DTOBrush(Preview.Fill, BType3.IsChecked == true ? ImageFile.Text.Trim() : null, AssemblyPath.Text);
         }
 
         public void SetBrush(DTOBrush brush)
@@ -696,7 +696,7 @@ namespace RalraDor
                 IBOpacity.Value = (brush.brush as ImageBrush).Opacity;
             }
 
-            IPreView.Fill = brush.brush;
+            Preview.Fill = brush.brush;
             ShowStatus();
         }
     }

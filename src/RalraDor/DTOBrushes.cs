@@ -209,34 +209,34 @@ namespace RalraDor
             BrushDesigner BrushDesigner = new BrushDesigner();
             if (src != null)
             {
-                double h = src.ActualWidth;
-                double w = src.ActualHeight;
+                double w = src.ActualWidth;
+                double h = src.ActualHeight;
 
                 // normalize src size
-                if (h > 0 && w > 0)
+                if (w > 0 && h > 0)
                 {
 
-                    if (h > w)
+                    if (w > h)
                     {
-                        BrushDesigner.IPreView.Width = 200;
-                        BrushDesigner.IPreView.Height = 200 * w / h;
+                        BrushDesigner.Preview.Width = 200;
+                        BrushDesigner.Preview.Height = 200 * h / w;
                     }
                     else
                     {
-                        BrushDesigner.IPreView.Height = 200;
-                        BrushDesigner.IPreView.Width = 200 * h / w;
+                        BrushDesigner.Preview.Height = 200;
+                        BrushDesigner.Preview.Width = 200 * w / h;
                     }
                 }
                 else
                 {
-                    BrushDesigner.IPreView.Width = 200;
-                    BrushDesigner.IPreView.Height = 200;
+                    BrushDesigner.Preview.Width = 200;
+                    BrushDesigner.Preview.Height = 200;
                 }
             }
             else
             {
-                BrushDesigner.IPreView.Width = 200;
-                BrushDesigner.IPreView.Height = 200;
+                BrushDesigner.Preview.Width = 200;
+                BrushDesigner.Preview.Height = 200;
             }
 
             BrushDesigner.SetBrush(brush);
@@ -306,7 +306,7 @@ namespace RalraDor
             DTOBrush Ok = null;
             btOk.Click += (s, a) =>
             {
-                Ok = new DTOBrush(BrushDesigner.IPreView.Fill, BrushDesigner.ImageFile.Text, BrushDesigner.AssemblyPath.Text);
+                Ok = new DTOBrush(BrushDesigner.Preview.Fill, BrushDesigner.ImageFile.Text, BrushDesigner.AssemblyPath.Text);
                 SelectBrushWindow.Close();
             };
             btCancel.Click += (s, a) =>

@@ -16,8 +16,8 @@ namespace RalraDor
         public Grid GDFindAndPath = new Grid() { HorizontalAlignment = HorizontalAlignment.Stretch, Height = 100,VerticalAlignment = VerticalAlignment.Bottom };
         public dtovTextBox TXFind = new dtovTextBox() { HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(2, 0, 2, 0), NotEdit = true };
         public Image IMGFind = new Image();
-        public RadioButton rbStartsWith = new RadioButton() { Content = "Starts", IsChecked = true, VerticalAlignment= VerticalAlignment.Center, GroupName = "FingStartsWithOrSubStr" };
-        public RadioButton rbSubstr = new RadioButton() { Content = "Substr", VerticalAlignment = VerticalAlignment.Center, GroupName = "FingStartsWithOrSubStr" };
+        public RadioButton rbStartsWith = new RadioButton() { Content = "Starts", IsChecked = true, VerticalAlignment= VerticalAlignment.Center, GroupName = "FindStartsWithOrSubStr" };
+        public RadioButton rbSubstr = new RadioButton() { Content = "Substr", VerticalAlignment = VerticalAlignment.Center, GroupName = "FindStartsWithOrSubStr" };
         public dtovButton cmNext = new dtovButton() { Content = "Next", VerticalAlignment = VerticalAlignment.Stretch, Margin = new Thickness(5, 0, 0, 0) };
 
         string recentPropName = "";

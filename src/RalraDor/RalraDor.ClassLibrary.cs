@@ -104,7 +104,7 @@ namespace RalraDor
 
             if (SelClassGrid == null)
             {
-                SelClassGrid = new SellClassContent { Margin = new Thickness(3), Tag = this };
+                SelClassGrid = new SelectClassContent { Margin = new Thickness(3), Tag = this };
                 SelClassGrid.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(27) });
                 SelClassGrid.RowDefinitions.Add(new RowDefinition());
                 SelClassGrid.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(33) });
@@ -253,9 +253,9 @@ namespace RalraDor
             JObject libj = null; JToken classes = null; string lns = "";
             _readClassLib(lbf, ref classes, ref lns, ref libj);
 
-            var jtn = classes[selitem.ClassProperies.id.ToString()];
+            var jtn = classes[selitem.ClassProperties.id.ToString()];
             if (jtn is JObject)
-                return new ClassInfo { id = selitem.ClassProperies.id, name = selitem.TB.Text, classlib = lbf, jclass = (JObject)jtn, libnamespace = lns };
+                return new ClassInfo { id = selitem.ClassProperties.id, name = selitem.TB.Text, classlib = lbf, jclass = (JObject)jtn, libnamespace = lns };
             else
                 return null;
         }

@@ -140,7 +140,7 @@ namespace RalraDor
 		{
 			public TextBlock tbParent;
 			public TextBlock tbParentLib;
-			public ClassList ClassProperies;
+			public ClassList ClassProperties;
 		}
 
     }

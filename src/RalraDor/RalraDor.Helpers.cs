@@ -49,7 +49,7 @@ namespace RalraDor
         }
 
         public static SelectControlTypeGrid SelectControlTypeDialog = null;
-        public static SellClassContent SelClassGrid = null;
+        public static SelectClassContent SelClassGrid = null;
 
         public static string SubString(string str, int st, int? ln = null)
         {

@@ -44,7 +44,7 @@ namespace RalraDor
       public ClassItem(ClassList lclass)
       {
         Tag = lclass;
-        ClassProperies = lclass;
+        ClassProperties = lclass;
         var p = new StackPanel() { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         var I = new Image()
         {
@@ -89,7 +89,7 @@ namespace RalraDor
           JToken classes = null;
           string libid = "";
           _readClassLib(libpath, ref classes, ref libid, ref lib);
-          if (_ClassCount(classes, ClassProperies.id) > 2)
+          if (_ClassCount(classes, ClassProperties.id) > 2)
           {
             System.Windows.MessageBox.Show("There are inheritors or properties of this type! Can't delete!");
             return;
@@ -97,7 +97,7 @@ namespace RalraDor
           if (System.Windows.MessageBox.Show("Delecte class " + TB.Text + " permanently? Program does not search class references in other libraries! Are you sure?", "!!! ???", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
           foreach (var pr in (classes as JObject).Properties())
           {
-            if (pr.Name == ClassProperies.id.ToString())
+            if (pr.Name == ClassProperties.id.ToString())
             {
               pr.Remove();
               break;
@@ -108,11 +108,11 @@ namespace RalraDor
         };
       }
     }
-    public class SellClassContent : Grid
+    public class SelectClassContent : Grid
     {
       public TreeView ClassTree { get; set; }
       public bool Ok = false;
-      public SellClassContent()
+      public SelectClassContent()
       {
       }
     }
