@@ -46,14 +46,14 @@ namespace RalraDor
 
 			#region ID
 			var SPID = new SPDTOProperty("ID");
-			var label2 = new Label
+			var lbID = new Label
 			{
 				Content = "ID",
 				Width = 40,
 				VerticalAlignment = VerticalAlignment.Center,
 				Padding = new Thickness(0),
 			};
-			SPID.Children.Add(label2);
+			SPID.Children.Add(lbID);
 			dtovTextBox txID;
 			SPID.Children.Add(txID = new dtovTextBox { IsEnabled=false, Width = 230 });
 			Properties.Children.Add(SPID);
@@ -122,14 +122,14 @@ namespace RalraDor
 			#region WPFClass
 			var SPWPFClass = new SPDTOProperty("WPFClassFullName");
 
-			var label81 = new Label
+			var lbWPFClass = new Label
 			{
 				Content = "WPF Class:",
 				Width = 80,
 				VerticalAlignment = VerticalAlignment.Center,
 				Padding = new Thickness(0),
 			};
-			SPWPFClass.Children.Add(label81);
+			SPWPFClass.Children.Add(lbWPFClass);
 			dtovTextBlock tbWPFClass;
 			SPWPFClass.Children.Add(tbWPFClass = new dtovTextBlock());
 			Properties.Children.Add(SPWPFClass);
@@ -143,14 +143,14 @@ namespace RalraDor
 			#region WPFClassAssembly
 			var SPWPFClassAssembly = new SPDTOProperty("WPFClassAssembly");
 
-			var label82 = new Label
+			var lbWPFClassAssembly = new Label
 			{
 				Content = "Assembly:",
 				Width = 80,
 				VerticalAlignment = VerticalAlignment.Center,
 				Padding = new Thickness(0),
 			};
-			SPWPFClassAssembly.Children.Add(label82);
+			SPWPFClassAssembly.Children.Add(lbWPFClassAssembly);
 			dtovTextBlock tbWPFClassAssembly;
 			SPWPFClassAssembly.Children.Add(tbWPFClassAssembly = new dtovTextBlock());
 			Properties.Children.Add(SPWPFClassAssembly);
@@ -164,14 +164,14 @@ namespace RalraDor
 			#region WPFClassAssemblyFile
 			var SPWPFClassAssemblyFile = new SPDTOProperty("WPFClassAssemblyFile") { Margin = new Thickness(0, 0, 0, 7) };
 
-			var label83 = new Label
+			var lbWPFClassAssemblyFile = new Label
 			{
 				Content = "Assembly file:",
 				Width = 80,
 				VerticalAlignment = VerticalAlignment.Center,
 				Padding = new Thickness(0),
 			};
-			SPWPFClassAssemblyFile.Children.Add(label83);
+			SPWPFClassAssemblyFile.Children.Add(lbWPFClassAssemblyFile);
 			dtovTextBlock tbWPFClassAssemblyFile;
 			SPWPFClassAssemblyFile.Children.Add(tbWPFClassAssemblyFile = new dtovTextBlock());
 			Properties.Children.Add(SPWPFClassAssemblyFile);
@@ -311,14 +311,14 @@ namespace RalraDor
 			SPBorderThickness = new SPProperty("BorderThickness") { Background = ControlSetBG };
 			SPBorderThickness.ckSet.Content = new TextBlock { Text = "Border width:", TextWrapping = TextWrapping.Wrap };
 			SPBorderThickness.ckSet.Width = 75;
-			var spBWR = new StackPanel();
-			SPBorderThickness.Children.Add(spBWR);
+			var spBW = new StackPanel();
+			SPBorderThickness.Children.Add(spBW);
 
 			var spBWL = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(1) };
 			spBWL.Children.Add(new Label { Content = "Left", Width = 122, VerticalAlignment = VerticalAlignment.Center });
 			dtovTextBox txBorderLeft;
 			spBWL.Children.Add(txBorderLeft = new dtovTextBox { Width = 30 });
-			spBWR.Children.Add(spBWL);
+			spBW.Children.Add(spBWL);
 			txBorderLeft.SetBinding(TextBox.TextProperty,
 				new Binding("BorderLeft")
 				{
@@ -330,7 +330,7 @@ namespace RalraDor
 			spBWT.Children.Add(new Label { Content = "Top", Width = 122, VerticalAlignment = VerticalAlignment.Center });
 			dtovTextBox txBorderTop;
 			spBWT.Children.Add(txBorderTop = new dtovTextBox { Width = 30 });
-			spBWR.Children.Add(spBWT);
+			spBW.Children.Add(spBWT);
 			txBorderTop.SetBinding(TextBox.TextProperty,
 				new Binding("BorderTop")
 				{
@@ -338,11 +338,11 @@ namespace RalraDor
 					UpdateSourceTrigger = UpdateSourceTrigger.LostFocus
 				});
 
-			var spBWB = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(1) };
-			spBWB.Children.Add(new Label { Content = "Right", Width = 122, VerticalAlignment = VerticalAlignment.Center });
+			var spBWR = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(1) };
+			spBWR.Children.Add(new Label { Content = "Right", Width = 122, VerticalAlignment = VerticalAlignment.Center });
 			dtovTextBox txBorderRight;
-			spBWB.Children.Add(txBorderRight = new dtovTextBox { Width = 30 });
-			spBWR.Children.Add(spBWB);
+			spBWR.Children.Add(txBorderRight = new dtovTextBox { Width = 30 });
+			spBW.Children.Add(spBWR);
 			txBorderRight.SetBinding(TextBox.TextProperty,
 				new Binding("BorderRight")
 				{
@@ -350,11 +350,11 @@ namespace RalraDor
 					UpdateSourceTrigger = UpdateSourceTrigger.LostFocus
 				});
 
-			var spBWR1 = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(1) };
-			spBWR1.Children.Add(new Label { Content = "Bottom", Width = 122, VerticalAlignment = VerticalAlignment.Center });
+			var spBWB = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(1) };
+			spBWB.Children.Add(new Label { Content = "Bottom", Width = 122, VerticalAlignment = VerticalAlignment.Center });
 			dtovTextBox txBorderBottom;
-			spBWR1.Children.Add(txBorderBottom = new dtovTextBox { Width = 30 });
-			spBWR.Children.Add(spBWR1);
+			spBWB.Children.Add(txBorderBottom = new dtovTextBox { Width = 30 });
+			spBW.Children.Add(spBWB);
 			txBorderBottom.SetBinding(TextBox.TextProperty,
 				new Binding("BorderBottom")
 				{
@@ -412,16 +412,16 @@ namespace RalraDor
 			#region FontName
 			SPFontName = new SPProperty("FontName") { Margin = new Thickness(0, 3, 0, 3) };
 			SPFontName.Children.Add(new Label { Width = 177, Content = "Font Name" });
-			var SPFontName1 = new TextBlock
+			var tbFontName = new TextBlock
 			{
 				VerticalAlignment = VerticalAlignment.Center
 			};
-			SPFontName1.SetBinding(TextBlock.TextProperty,
+			tbFontName.SetBinding(TextBlock.TextProperty,
 				new Binding("SelectedItem.Control.FontFamily.Source")
 				{
 					Source = this
 				});
-			SPFontName.Children.Add(SPFontName1);
+			SPFontName.Children.Add(tbFontName);
 			var bf = new dtovButton { Content = "...", Width = 20, Margin = new Thickness(5, 0, 0, 0) };
 			SPFontName.Children.Add(bf);
 			Properties.Children.Add(SPFontName);
@@ -541,14 +541,14 @@ namespace RalraDor
 			SPHeight.Children.Add(new Label { Width = 177, Content = "Height" });
 			dtovTextBox txHeight;
 			SPHeight.Children.Add(txHeight = new dtovTextBox { Width = 33 });
-			var border1 = new Binding(@"SelectedItem.Control.Height")
+			var heightBinding = new Binding(@"SelectedItem.Control.Height")
 			{
 				Source = this,
 				UpdateSourceTrigger = UpdateSourceTrigger.LostFocus,
 			};
-			border1.ValidationRules.Add(new AreaUpdate { ValidationStep = ValidationStep.UpdatedValue });
+			heightBinding.ValidationRules.Add(new AreaUpdate { ValidationStep = ValidationStep.UpdatedValue });
 			txHeight.SetBinding(TextBox.TextProperty,
-				border1);
+				heightBinding);
 			var btSH = new dtovButton { Content = "Set NaN" };
 			btSH.Click += (s, a) =>
 			{
@@ -825,14 +825,14 @@ namespace RalraDor
 			var SPMargin = new SPProperty("Margin") { Background = ControlSetBG };
 			SPMargin.ckSet.Content = "Margin:";
 			SPMargin.ckSet.Width = 75;
-			var spMR = new StackPanel();
-			SPMargin.Children.Add(spMR);
+			var spM = new StackPanel();
+			SPMargin.Children.Add(spM);
 
 			var spML = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(1) };
 			spML.Children.Add(new Label { Content = "Left", Width = 122, VerticalAlignment = VerticalAlignment.Center });
 			dtovTextBox txMarginLeft;
 			spML.Children.Add(txMarginLeft = new dtovTextBox { Width = 30 });
-			spMR.Children.Add(spML);
+			spM.Children.Add(spML);
 			txMarginLeft.SetBinding(TextBox.TextProperty,
 				new Binding("MarginLeft")
 				{
@@ -845,7 +845,7 @@ namespace RalraDor
 			spMT.Children.Add(new Label { Content = "Top", Width = 122, VerticalAlignment = VerticalAlignment.Center });
 			dtovTextBox txMarginTop;
 			spMT.Children.Add(txMarginTop = new dtovTextBox { Width = 30 });
-			spMR.Children.Add(spMT);
+			spM.Children.Add(spMT);
 			txMarginTop.SetBinding(TextBox.TextProperty,
 				new Binding("MarginTop")
 				{
@@ -853,11 +853,11 @@ namespace RalraDor
 					UpdateSourceTrigger = UpdateSourceTrigger.LostFocus
 				});
 
-			var spMB = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(1) };
-			spMB.Children.Add(new Label { Content = "Right", Width = 122, VerticalAlignment = VerticalAlignment.Center });
+			var spMR = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(1) };
+			spMR.Children.Add(new Label { Content = "Right", Width = 122, VerticalAlignment = VerticalAlignment.Center });
 			dtovTextBox txMarginRight;
-			spMB.Children.Add(txMarginRight = new dtovTextBox { Width = 30 });
-			spMR.Children.Add(spMB);
+			spMR.Children.Add(txMarginRight = new dtovTextBox { Width = 30 });
+			spM.Children.Add(spMR);
 			txMarginRight.SetBinding(TextBox.TextProperty,
 				new Binding("MarginRight")
 				{
@@ -865,11 +865,11 @@ namespace RalraDor
 					UpdateSourceTrigger = UpdateSourceTrigger.LostFocus
 				});
 
-			var spMR1 = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(1) };
-			spMR1.Children.Add(new Label { Content = "Bottom", Width = 122, VerticalAlignment = VerticalAlignment.Center });
+			var spMB = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(1) };
+			spMB.Children.Add(new Label { Content = "Bottom", Width = 122, VerticalAlignment = VerticalAlignment.Center });
 			dtovTextBox txMarginBottom;
-			spMR1.Children.Add(txMarginBottom = new dtovTextBox { Width = 30 });
-			spMR.Children.Add(spMR1);
+			spMB.Children.Add(txMarginBottom = new dtovTextBox { Width = 30 });
+			spM.Children.Add(spMB);
 			txMarginBottom.SetBinding(TextBox.TextProperty,
 				new Binding("MarginBottom")
 				{
@@ -982,11 +982,11 @@ namespace RalraDor
 					UpdateSourceTrigger = UpdateSourceTrigger.LostFocus
 				});
 
-			var spPB = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(1) };
-			spPB.Children.Add(new Label { Content = "Right", Width = 122, VerticalAlignment = VerticalAlignment.Center });
+			var spPR = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(1) };
+			spPR.Children.Add(new Label { Content = "Right", Width = 122, VerticalAlignment = VerticalAlignment.Center });
 			dtovTextBox txPaddingRight;
-			spPB.Children.Add(txPaddingRight = new dtovTextBox { Width = 30 });
-			spPD.Children.Add(spPB);
+			spPR.Children.Add(txPaddingRight = new dtovTextBox { Width = 30 });
+			spPD.Children.Add(spPR);
 			txPaddingRight.SetBinding(TextBox.TextProperty,
 				new Binding("PaddingRight")
 				{
@@ -994,11 +994,11 @@ namespace RalraDor
 					UpdateSourceTrigger = UpdateSourceTrigger.LostFocus
 				});
 
-			var spPR1 = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(1) };
-			spPR1.Children.Add(new Label { Content = "Bottom", Width = 122, VerticalAlignment = VerticalAlignment.Center });
+			var spPB = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(1) };
+			spPB.Children.Add(new Label { Content = "Bottom", Width = 122, VerticalAlignment = VerticalAlignment.Center });
 			dtovTextBox txPaddingBottom;
-			spPR1.Children.Add(txPaddingBottom = new dtovTextBox { Width = 30 });
-			spPD.Children.Add(spPR1);
+			spPB.Children.Add(txPaddingBottom = new dtovTextBox { Width = 30 });
+			spPD.Children.Add(spPB);
 			txPaddingBottom.SetBinding(TextBox.TextProperty,
 				new Binding("PaddingBottom")
 				{
@@ -1267,14 +1267,14 @@ namespace RalraDor
 			SPWidth.Children.Add(new Label { Width = 177, Content = "Width" });
 			dtovTextBox txWidth;
 			SPWidth.Children.Add(txWidth = new dtovTextBox { Width = 33 });
-			var border21 = new Binding(@"SelectedItem.Control.Width")
+			var widthBinding = new Binding(@"SelectedItem.Control.Width")
 			{
 				Source = this,
 				UpdateSourceTrigger = UpdateSourceTrigger.LostFocus,
 			};
-			border21.ValidationRules.Add(new AreaUpdate { ValidationStep = ValidationStep.UpdatedValue });
+			widthBinding.ValidationRules.Add(new AreaUpdate { ValidationStep = ValidationStep.UpdatedValue });
 			txWidth.SetBinding(TextBox.TextProperty,
-				border21);
+				widthBinding);
 			Properties.Children.Add(SPWidth);
 			#endregion Width
 

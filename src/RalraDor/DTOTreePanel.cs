@@ -64,20 +64,20 @@ namespace RalraDor
             txClassName.LostKeyboardFocus += (s, a) => { if (!string.IsNullOrWhiteSpace(txClassName.Text)) txClassName.IsEnabled = false; };
             cmClassName.Click += (s, a) => { txClassName.IsEnabled = true; txClassName.Focus(); };
 
-            StackPanel SPPropIndent = new StackPanel() { Orientation=Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            TopGrid.Children.Add(SPPropIndent);
-            Grid.SetRow(SPPropIndent, 1);
-            Grid.SetColumn(SPPropIndent, 10);
-            Label lbPropIndent = new Label() { Padding = new Thickness(3, 1, 1, 1), Content = "Design Height", VerticalAlignment = VerticalAlignment.Center };
-            TopGrid.Children.Add(lbPropIndent);
-            Grid.SetRow(lbPropIndent, 1);
+            StackPanel SPDesignSize = new StackPanel() { Orientation=Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            TopGrid.Children.Add(SPDesignSize);
+            Grid.SetRow(SPDesignSize, 1);
+            Grid.SetColumn(SPDesignSize, 10);
+            Label lbDesignHeight = new Label() { Padding = new Thickness(3, 1, 1, 1), Content = "Design Height", VerticalAlignment = VerticalAlignment.Center };
+            TopGrid.Children.Add(lbDesignHeight);
+            Grid.SetRow(lbDesignHeight, 1);
             txDesignHeight = new dtovTextBox() { Width = 40 };
-            SPPropIndent.Children.Add(txDesignHeight);
+            SPDesignSize.Children.Add(txDesignHeight);
             txDesignHeight.SetBinding(TextBox.TextProperty, new System.Windows.Data.Binding(nameof(DesignHeight)) { Source = this, UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.LostFocus });
 
-            SPPropIndent.Children.Add(new Label() { Padding = new Thickness(3, 1, 1, 1), Content = " Width", VerticalAlignment = VerticalAlignment.Center });
+            SPDesignSize.Children.Add(new Label() { Padding = new Thickness(3, 1, 1, 1), Content = " Width", VerticalAlignment = VerticalAlignment.Center });
             txDesignWidth = new dtovTextBox() { Width = 40 };
-            SPPropIndent.Children.Add(txDesignWidth);
+            SPDesignSize.Children.Add(txDesignWidth);
             txDesignWidth.SetBinding(TextBox.TextProperty, new System.Windows.Data.Binding(nameof(DesignWidth)) { Source = this, UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.LostFocus });
 
             SPTopButtons = new StackPanel() { Orientation = Orientation.Horizontal, VerticalAlignment=VerticalAlignment.Center };

@@ -66,10 +66,10 @@ namespace RalraDor
 					if (Items.Count == 1 && Items[0] is TreeViewItem && ((TreeViewItem)Items[0]).Header is string && ((TreeViewItem)Items[0]).Header.ToString() == "Reading classes ...")
 					{
 						JToken jcls = null;
-						JObject jcls1 = null;
-						string mgr = "";
+						JObject jlib = null;
+						string libnamespace = "";
 
-						List<ClassList> classes = _readClassLib(TB.Text, ref jcls, ref mgr, ref jcls1);
+						List<ClassList> classes = _readClassLib(TB.Text, ref jcls, ref libnamespace, ref jlib);
 
 						if (classes != null)
 						{

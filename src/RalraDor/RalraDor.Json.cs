@@ -887,19 +887,19 @@ namespace RalraDor
             dtovTextBox txNS = new dtovTextBox() { Width = 200, Text = libnamespace };
             g_dlg.Children.Add(txNS);
             Grid.SetColumn(txNS, 1);
-            dtovButton bNSCancel = new dtovButton() { Width = 70, Content = "Ok", HorizontalAlignment = HorizontalAlignment.Center, IsDefault = true };
-            g_dlg.Children.Add(bNSCancel);
-            Grid.SetRow(bNSCancel, 1);
-            dtovButton bNSOk = new dtovButton() { Width = 70, Content = "Cancel", HorizontalAlignment = HorizontalAlignment.Center, IsCancel = true };
+            dtovButton bNSOk = new dtovButton() { Width = 70, Content = "Ok", HorizontalAlignment = HorizontalAlignment.Center, IsDefault = true };
             g_dlg.Children.Add(bNSOk);
             Grid.SetRow(bNSOk, 1);
-            Grid.SetColumn(bNSOk, 1);
-            bNSOk.Click += (s, a) =>
+            dtovButton bNSCancel = new dtovButton() { Width = 70, Content = "Cancel", HorizontalAlignment = HorizontalAlignment.Center, IsCancel = true };
+            g_dlg.Children.Add(bNSCancel);
+            Grid.SetRow(bNSCancel, 1);
+            Grid.SetColumn(bNSCancel, 1);
+            bNSCancel.Click += (s, a) =>
             {
                 dlg1.Close();
             };
             bool Ok = false;
-            bNSCancel.Click += (s, a) =>
+            bNSOk.Click += (s, a) =>
             {
                 if (string.IsNullOrWhiteSpace(txNS.Text))
                 {
