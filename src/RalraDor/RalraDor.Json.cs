@@ -672,7 +672,7 @@ namespace RalraDor
                             folder = Path.GetDirectoryName(((Project)VSselection.Object).FullName);
                         }
                     }
-                    else if (VSselection.Object is EnvDTE.ProjectItem && ((ProjectItem)VSselection.Object).Kind == "{6BB5F8EF-4483-11D3-8BCF-00C04F8EC28C}")
+                    else if (VSselection.Object is EnvDTE.ProjectItem && ((ProjectItem)VSselection.Object).Kind == EnvDTE.Constants.vsProjectItemKindPhysicalFolder)
                     {
                         //file
                         foreach (Property p in ((EnvDTE.ProjectItem)VSselection.Object).Properties)

@@ -32,7 +32,7 @@ namespace TalnoRia
                 
                 if (!OpenedManually)
                 {
-                    fr.CloseFrame(65792u);
+                    fr.CloseFrame((uint)__FRAMECLOSE.FRAMECLOSE_NoSave);
                     return;
                 }
 
@@ -43,7 +43,7 @@ namespace TalnoRia
                 {
                     if (!userControl.Create(libfile))
                     {
-                        fr.CloseFrame(65792u);
+                        fr.CloseFrame((uint)__FRAMECLOSE.FRAMECLOSE_NoSave);
                         return;
                     }
                 }
@@ -51,7 +51,7 @@ namespace TalnoRia
                 {
                     if (!userControl.Open(libfile, dtovclass))
                     {
-                        fr.CloseFrame(65792u);
+                        fr.CloseFrame((uint)__FRAMECLOSE.FRAMECLOSE_NoSave);
                     }
                     else
                     {

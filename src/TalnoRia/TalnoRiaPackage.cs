@@ -17,7 +17,7 @@ namespace TalnoRia
     [Guid(TalnoRiaPackage.PackageGuidString)]
     [ProvideMenuResource("Menus.ctmenu", 1)]
     [ProvideToolWindow(typeof(TalnoRiaDesigner), MultiInstances = true, DocumentLikeTool=true, Transient=true)]
-    [ProvideAutoLoad("{ADFC4E64-0397-11d1-9F4E-00A0C911004F}", PackageAutoLoadFlags.BackgroundLoad)]
+    [ProvideAutoLoad(UIContextGuids80.NoSolution, PackageAutoLoadFlags.BackgroundLoad)]
     public sealed class TalnoRiaPackage : AsyncPackage, IVsRunningDocTableEvents
     {
         public const string PackageGuidString = "8061764d-eb26-4b27-b45a-ac0cb16746f8";
@@ -137,7 +137,7 @@ namespace TalnoRia
                     RalraDor.RalraDor.SelectedClass cls = RalraDor.RalraDor.SelectLibClass(libfile);
                     if(cls == null)
                     {
-                        pFrame.CloseFrame(65792u);
+                        pFrame.CloseFrame((uint)__FRAMECLOSE.FRAMECLOSE_NoSave);
                         return VSConstants.S_FALSE;
                     }
 
@@ -146,7 +146,7 @@ namespace TalnoRia
                     EnvDTE.ProjectItem item = DTE.Solution.FindProjectItem(libfile);
                     if(item == null)
                     {
-                        pFrame.CloseFrame(65792u);
+                        pFrame.CloseFrame((uint)__FRAMECLOSE.FRAMECLOSE_NoSave);
                         return VSConstants.S_FALSE;
                     }
                     for (int i = 0; i <= 333; i++)
@@ -161,7 +161,7 @@ namespace TalnoRia
                                 if((wnd.ClassName ?? "") == cls.name)
                                 {
                                     ((IVsWindowFrame)result.Frame).Show();
-                                    pFrame.CloseFrame(65792u);
+                                    pFrame.CloseFrame((uint)__FRAMECLOSE.FRAMECLOSE_NoSave);
                                     return VSConstants.S_OK;
                                 }
                             }
@@ -182,7 +182,7 @@ namespace TalnoRia
                     {
                         ErrorHandler.ThrowOnFailure(windowFrame.Show());
 
-                        pFrame.CloseFrame(65792u);
+                        pFrame.CloseFrame((uint)__FRAMECLOSE.FRAMECLOSE_NoSave);
                     }
                     catch(Exception)
                     {
