@@ -11,14 +11,14 @@ namespace RalraDor
 
   public partial class DTOTreePanel : Grid, INotifyPropertyChanged
   {
-    private void AddGridRow(GridUnitType utype = GridUnitType.Star, double heigh = 1, string no = "", bool add = false, int before=-1, int after=-1)
+    private void AddGridRow(GridUnitType utype = GridUnitType.Star, double height = 1, string no = "", bool add = false, int before=-1, int after=-1)
     {
       StackPanel spadddefnrow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(1) };
 
 
       Label lbRowNo = new Label { Width = 33, HorizontalContentAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, Content = no };
 
-      TextBoxWithValue tbwv_rowheigh = new TextBoxWithValue { Width = 70, Margin = new Thickness(3, 0, 0, 0), dValue = heigh };
+      TextBoxWithValue tbwv_rowheight = new TextBoxWithValue { Width = 70, Margin = new Thickness(3, 0, 0, 0), dValue = height };
 
       dtovComboBox dp = new dtovComboBox { IsEditable = false, Width = 70, Margin = new Thickness(3, 0, 0, 0) };
       dp.Items.Add("Auto");
@@ -43,7 +43,7 @@ namespace RalraDor
       dtovButton btnadd2after = new dtovButton { Content = "/*", Width = 22, Margin = new Thickness(5, 0, 0, 0), ToolTip = "Insert column before" };
 
       spadddefnrow.Children.Add(lbRowNo);
-      spadddefnrow.Children.Add(tbwv_rowheigh);
+      spadddefnrow.Children.Add(tbwv_rowheight);
       spadddefnrow.Children.Add(dp);
       spadddefnrow.Children.Add(btndeldefnrow);
       spadddefnrow.Children.Add(btnadd2before);
@@ -68,10 +68,10 @@ namespace RalraDor
 
         #region handlers
 
-        var binding = new Binding("dValue") { Source = tbwv_rowheigh, UpdateSourceTrigger = UpdateSourceTrigger.LostFocus };
+        var binding = new Binding("dValue") { Source = tbwv_rowheight, UpdateSourceTrigger = UpdateSourceTrigger.LostFocus };
         binding.ValidationRules.Add(new TextBoxWithValueValidationRule { ValidationStep = ValidationStep.UpdatedValue });
-        tbwv_rowheigh.SetBinding(TextBox.TextProperty, binding);
-        tbwv_rowheigh.ValidateFunc = (be) => { UpdateGridRows(); return System.Windows.Controls.ValidationResult.ValidResult; };
+        tbwv_rowheight.SetBinding(TextBox.TextProperty, binding);
+        tbwv_rowheight.ValidateFunc = (be) => { UpdateGridRows(); return System.Windows.Controls.ValidationResult.ValidResult; };
 
         dp.SelectionChanged += delegate (object ss, SelectionChangedEventArgs aa) { UpdateGridRows(); };
 
@@ -123,10 +123,10 @@ namespace RalraDor
 
         #region handlers
 
-        var binding = new Binding("dValue") { Source = tbwv_rowheigh, UpdateSourceTrigger = UpdateSourceTrigger.LostFocus };
+        var binding = new Binding("dValue") { Source = tbwv_rowheight, UpdateSourceTrigger = UpdateSourceTrigger.LostFocus };
         binding.ValidationRules.Add(new TextBoxWithValueValidationRule { ValidationStep = ValidationStep.UpdatedValue });
-        tbwv_rowheigh.SetBinding(TextBox.TextProperty, binding);
-        tbwv_rowheigh.ValidateFunc = (be) => { UpdateGridRows(); return System.Windows.Controls.ValidationResult.ValidResult; };
+        tbwv_rowheight.SetBinding(TextBox.TextProperty, binding);
+        tbwv_rowheight.ValidateFunc = (be) => { UpdateGridRows(); return System.Windows.Controls.ValidationResult.ValidResult; };
 
         dp.SelectionChanged += delegate (object ss, SelectionChangedEventArgs aa) { UpdateGridRows(); };
 
@@ -165,7 +165,7 @@ namespace RalraDor
       StackPanel spadddefncol = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(1) };
 
 
-      Label lbRowNo = new Label { Width = 33, HorizontalContentAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, Content = no };
+      Label lbColNo = new Label { Width = 33, HorizontalContentAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, Content = no };
 
       TextBoxWithValue tbwv_colwidth = new TextBoxWithValue { Width = 70, Margin = new Thickness(3, 0, 0, 0), dValue = width };
 
@@ -191,7 +191,7 @@ namespace RalraDor
       dtovButton btnadd2before = new dtovButton { Content = "*/", Width = 22, Margin = new Thickness(5, 0, 0, 0), ToolTip = "Insert column before" };
       dtovButton btnadd2after = new dtovButton { Content = "/*", Width = 22, Margin = new Thickness(5, 0, 0, 0), ToolTip = "Insert column before" };
 
-      spadddefncol.Children.Add(lbRowNo);
+      spadddefncol.Children.Add(lbColNo);
       spadddefncol.Children.Add(tbwv_colwidth);
       spadddefncol.Children.Add(dp);
       spadddefncol.Children.Add(btndeldefncol);
@@ -228,7 +228,7 @@ namespace RalraDor
 
         btndeldefncol.Click += delegate (object ss, RoutedEventArgs aa)
         {
-          if (MessageBox.Show("Delete Grid Column N " + (lbRowNo.Content ?? "").ToString() + " ?", "Confirm", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+          if (MessageBox.Show("Delete Grid Column N " + (lbColNo.Content ?? "").ToString() + " ?", "Confirm", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
           SPGridColumns.Children.Remove(spadddefncol);
           UpdateGridColumns();
           RalraDor CurrentDTOV = RalraDor.GetParentOfType<RalraDor>(this);
@@ -282,7 +282,7 @@ namespace RalraDor
 
         btndeldefncol.Click += delegate (object ss, RoutedEventArgs aa)
         {
-          if (MessageBox.Show("Delete Grid Column N " + (lbRowNo.Content ?? "").ToString() + " ?", "Confirm", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+          if (MessageBox.Show("Delete Grid Column N " + (lbColNo.Content ?? "").ToString() + " ?", "Confirm", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
           SPGridColumnsAdd.Children.Remove(spadddefncol);
           UpdateGridColumns();
           RalraDor CurrentDTOV = RalraDor.GetParentOfType<RalraDor>(this);
@@ -292,7 +292,7 @@ namespace RalraDor
 
         btnadd2before.Click += delegate (object ss, RoutedEventArgs aa)
         {
-          if (MessageBox.Show("Insert new Grid Column before " + (lbRowNo.Content ?? "").ToString() + " ?", "Confirm", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+          if (MessageBox.Show("Insert new Grid Column before " + (lbColNo.Content ?? "").ToString() + " ?", "Confirm", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
           AddGridColumn(GridUnitType.Star, 1, "", true, SPGridColumnsAdd.Children.IndexOf(spadddefncol)); UpdateGridColumns();
           RalraDor CurrentDTOV = RalraDor.GetParentOfType<RalraDor>(this);
           if (CurrentDTOV != null)
@@ -301,7 +301,7 @@ namespace RalraDor
 
         btnadd2after.Click += delegate (object ss, RoutedEventArgs aa)
         {
-          if (MessageBox.Show("Insert new Grid Column after " + (lbRowNo.Content ?? "").ToString() + " ?", "Confirm", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+          if (MessageBox.Show("Insert new Grid Column after " + (lbColNo.Content ?? "").ToString() + " ?", "Confirm", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
           AddGridColumn(GridUnitType.Star, 1, "", true, -1, SPGridColumnsAdd.Children.IndexOf(spadddefncol)); UpdateGridColumns();
           RalraDor CurrentDTOV = RalraDor.GetParentOfType<RalraDor>(this);
           if (CurrentDTOV != null)

@@ -157,8 +157,8 @@ namespace RalraDor
                 }
                 set
                 {
-                    DTOTreePanel Tree = (DTOTreePanel)RalraDor.GetParentOfType(this, typeof(DTOTreePanel));
-                    if (Tree == null || Tree.SelectedItem == null || Tree.SelectedItem.Control == null)
+                    DTOTreePanel treePanel = (DTOTreePanel)RalraDor.GetParentOfType(this, typeof(DTOTreePanel));
+                    if (treePanel == null || treePanel.SelectedItem == null || treePanel.SelectedItem.Control == null)
                     {
                         ckSet.IsChecked = false;
                         return;
@@ -168,12 +168,12 @@ namespace RalraDor
                     if (value)
                     {
                         //set PropertiesChanged
-                        if (!Tree.SelectedItem.PropertiesChanged.Contains(PropName))
-                            Tree.SelectedItem.PropertiesChanged.Add(PropName);
+                        if (!treePanel.SelectedItem.PropertiesChanged.Contains(PropName))
+                            treePanel.SelectedItem.PropertiesChanged.Add(PropName);
 
                         //set PropertiesInherited
-                        if (!Tree.SelectedItem.PropertiesInherited.Any(w => w.name == PropName))
-                            Tree.SelectedItem.PropertiesInherited.Insert(0, new RalraDorControl.InheritedProperty() { name = PropName, value = Tree.SelectedItem.GetPropVal(PropName) });
+                        if (!treePanel.SelectedItem.PropertiesInherited.Any(w => w.name == PropName))
+                            treePanel.SelectedItem.PropertiesInherited.Insert(0, new RalraDorControl.InheritedProperty() { name = PropName, value = treePanel.SelectedItem.GetPropVal(PropName) });
                     }
                     else
                     {
@@ -182,7 +182,7 @@ namespace RalraDor
                         ResetProperty();
 
                         //remove PropertiesChanged
-                        Tree.SelectedItem.PropertiesChanged.Remove(PropName);
+                        treePanel.SelectedItem.PropertiesChanged.Remove(PropName);
 
                         DTOTreePanel tree = RalraDor.GetParentOfType<DTOTreePanel>(this);
                         if (tree != null)

@@ -63,9 +63,9 @@ namespace RalraDor
 			Tree.PreviewMouseDown += (s, e) =>
 			{
 				var focusedControl = Keyboard.FocusedElement;
-				if (focusedControl is TextBox @textControl)
+				if (focusedControl is TextBox textControl)
 				{
-					BindingExpression bindingExpression = @textControl.GetBindingExpression(TextBox.TextProperty);
+					BindingExpression bindingExpression = textControl.GetBindingExpression(TextBox.TextProperty);
 
 					if (bindingExpression != null)
 					{

@@ -541,7 +541,7 @@ namespace RalraDor {
             }
             return rez;
         }
-        public static RalraDorControl draggin { get; set; }
+        public static RalraDorControl dragging { get; set; }
 
         #endregion presets
 
@@ -657,15 +657,15 @@ namespace RalraDor {
                 a.Handled = true;
             };
             Panel.PreviewMouseUp += (s, a) => {
-                draggin = null;
+                dragging = null;
             };
             Panel.MouseMove += (s, a) => {
                 if (!(s is FrameworkElement) || !(((FrameworkElement)s).Parent is Grid) || !(((Grid)((FrameworkElement)s).Parent).Parent is RalraDorControl)) return;
                 RalraDorControl itm = (RalraDorControl)((Grid)((FrameworkElement)s).Parent).Parent;
                 if (itm.Parent is TreeView) return;
-                if (s != null && draggin == null && a.LeftButton == MouseButtonState.Pressed) {
-                    draggin = this;
-                    DragDrop.DoDragDrop(itm, draggin, DragDropEffects.Move);
+                if (s != null && dragging == null && a.LeftButton == MouseButtonState.Pressed) {
+                    dragging = this;
+                    DragDrop.DoDragDrop(itm, dragging, DragDropEffects.Move);
                 }
             };
             Panel.DragEnter += (s, a) => {
@@ -679,7 +679,7 @@ namespace RalraDor {
             };
             Panel.Drop += (s, a) => {
                 this.Background = new SolidColorBrush(Colors.Transparent);
-                draggin = null;
+                dragging = null;
                 if (a.Source is FrameworkElement && a.Data != null) {
                     RalraDorControl dropped = (RalraDorControl)a.Data.GetData(typeof(RalraDorControl));
                     a.Handled = true;
