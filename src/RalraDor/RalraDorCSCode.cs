@@ -368,7 +368,7 @@ namespace RalraDor
 
       try
       {
-        dynamic result = csharp.EvalMethod("InitProp", false, new object[] { Control }, new Type[] { Control.GetType() }, met, ns, asl.Distinct().ToList());
+        csharp.EvalMethod("InitProp", false, new object[] { Control }, new Type[] { Control.GetType() }, met, ns, asl.Distinct().ToList());
       }
       catch (Exception ex)
       {
