@@ -184,9 +184,7 @@ namespace RalraDor
                         //remove PropertiesChanged
                         treePanel.SelectedItem.PropertiesChanged.Remove(PropName);
 
-                        DTOTreePanel tree = RalraDor.GetParentOfType<DTOTreePanel>(this);
-                        if (tree != null)
-                            tree.LoadControlProperties();
+                        treePanel.LoadControlProperties();
 
 
                     }
